@@ -1,0 +1,31 @@
+using ZenmeTor.Core.Models;
+
+namespace ZenmeTor.Core.Sessions;
+
+/// <summary>Orchestre les sessions actives (une par onglet).</summary>
+public interface ISessionManager : IAsyncDisposable
+{
+    /// <summary>Sessions actuellement ouvertes.</summary>
+    IReadOnlyCollection<IConnectionSession> Sessions { get; }
+
+    /// <summary>Crée la session, l'ajoute comme onglet puis réalise la connexion.</summary>
+    Task<IConnectionSession> OpenAsync(ConnectionEntry connection, CancellationToken cancellationToken);
+
+    /// <summary>Relance la connexion de la session donnée avec les mêmes paramètres.</summary>
+    Task ReconnectAsync(Guid sessionId, CancellationToken cancellationToken);
+
+    /// <summary>Ferme proprement une session et retire son onglet.</summary>
+    Task CloseAsync(Guid sessionId, CancellationToken cancellationToken);
+
+    /// <summary>Ferme toutes les sessions (ex. à la fermeture de l'application).</summary>
+    Task CloseAllAsync(CancellationToken cancellationToken);
+
+    /// <summary>Déclenché quand une session vient d'être créée.</summary>
+    event EventHandler<SessionEventArgs> SessionOpened;
+
+    /// <summary>Déclenché quand une session s'est connectée.</summary>
+    event EventHandler<SessionEventArgs> SessionConnected;
+
+    /// <summary>Déclenché quand une session a été fermée.</summary>
+    event EventHandler<SessionEventArgs> SessionClosed;
+}

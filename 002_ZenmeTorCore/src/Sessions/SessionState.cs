@@ -1,0 +1,15 @@
+namespace ZenmeTor.Core.Sessions;
+
+public enum SessionState
+{
+    Created,
+    Connecting,
+    Connected,
+    Suspended,
+    Disconnecting,
+    Disconnected,
+    /// <summary>
+    /// Failed is distinct from Disconnected, which ReconnectAsync can use to recover.
+    /// </summary>
+    Failed
+}

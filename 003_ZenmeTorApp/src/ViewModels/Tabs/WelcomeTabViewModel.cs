@@ -1,0 +1,299 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Globalization;
+using System.Linq;
+using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.Input;
+using ZenmeTor.App.Services;
+using ZenmeTor.App.ViewModels.Explorer;
+using ZenmeTor.Core.Models;
+using ZenmeTor.Core.Protocols;
+
+namespace ZenmeTor.App.ViewModels.Tabs;
+
+/// <summary>
+/// Bir protokol karesinin gösterimi — adı, açıklaması ve destek durumu.
+/// </summary>
+public sealed record ProtocolStatus(
+    ProtocolType Protocol,
+    string Name,
+    string Description,
+    bool IsAvailable,
+    string StatusText);
+
+/// <summary>
+/// Karşılama "son kullanılanlar" sırasının bir kartı. Karşılama katmanının kendi
+/// sunum değerlerini taşır: adres, göreli zaman (<see cref="TimeProvider"/> ile çözülür,
+/// test edilebilir) ve tam tarih/saat ipucu.
+/// </summary>
+public sealed record ConnectionCardItem(
+    ConnectionEntry Connection,
+    string Address,
+    string When,
+    string WhenToolTip,
+    bool CanConnect)
+{
+    /// <summary>Bağlantı kimliği.</summary>
+    public System.Guid Id => Connection.Id;
+
+    /// <summary>Görünen ad.</summary>
+    public string Name => Connection.Name;
+
+    /// <summary>Bağlantının protokolü.</summary>
+    public ProtocolType Protocol => Connection.Protocol;
+}
+
+/// <summary>
+/// "Hoş Geldin" ana sekmesi — açılınca görünen <b>karşılama/pano</b>.
+///
+/// Gezginin verisinden beslenir ve kendisi seçim, klasör ya da bağlantı tutmaz:
+/// <list type="bullet">
+/// <item><description><b>Son bağlantılar</b>; bir karta tıklamak odağı ağacın satırına taşır.</description></item>
+/// <item><description><b>Favoriler</b> "Bağlan" ile açılır — gezginin bağlantı açma yoluyla aynı.</description></item>
+/// <item><description><b>Protokoller</b> destek durumuyla: desteklenen ya da planlanan.</description></item>
+/// </list>
+/// </summary>
+public sealed partial class WelcomeTabViewModel : TabViewModelBase
+{
+    /// <summary>Karşılama sayfasında en fazla gösterilen favori sayısı.</summary>
+    private const int FavoritesShown = 6;
+
+    private readonly ILocalizer _localizer;
+    private readonly TimeProvider _clock;
+
+    public WelcomeTabViewModel(
+        ExplorerViewModel explorer,
+        IConnectionFactory factory,
+        ILocalizer localizer,
+        TimeProvider? clock = null)
+    {
+        ArgumentNullException.ThrowIfNull(explorer);
+        ArgumentNullException.ThrowIfNull(factory);
+        ArgumentNullException.ThrowIfNull(localizer);
+
+        Explorer = explorer;
+        _localizer = localizer;
+        // An injected clock makes the relative time labels testable; without one the system clock
+        // is used.
+        _clock = clock ?? TimeProvider.System;
+
+        Title = localizer["Welcome.TabTitle"];
+        Glyph = "\uE80F"; // Ev
+        IconKey = "Icon.Home";
+
+        // Protokol şeridi değişmez; katalog değiştiğinde sadece son bağlantılar /
+        // favoriler kutularının içeriği yenilenir.
+        Protocols = new ReadOnlyCollection<ProtocolStatus>(
+            ProtocolDefaults.All.Select(p => new ProtocolStatus(
+                p,
+                ProtocolDefaults.GetShortName(p),
+                localizer[$"Welcome.ProtocolDescription.{p}"],
+                factory.IsSupported(p),
+                factory.IsSupported(p)
+                    ? localizer["Welcome.ProtocolAvailable"]
+                    : localizer["Welcome.ProtocolPlanned"])).ToList());
+
+        // The explorer usually lives longer than this tab, so this subscription keeps the tab
+        // reachable until Dispose removes it.
+        explorer.CatalogChanged += OnCatalogChanged;
+        // Listens to its own changes so that selecting the tab can refresh the relative "when"
+        // labels, which otherwise go stale.
+        PropertyChanged += OnSelfPropertyChanged;
+    }
+
+    /// <summary>Kartların verisini ve eylemlerini sağlayan gezgin.</summary>
+    public ExplorerViewModel Explorer { get; }
+
+    public IReadOnlyList<ProtocolStatus> Protocols { get; }
+
+    /// <summary>Desteklenen ve toplam protokol sayısını veren özet metin.</summary>
+    public string AvailableProtocolsText =>
+        _localizer.Format("Welcome.ProtocolsSummary",
+            Protocols.Count(p => p.IsAvailable), Protocols.Count);
+
+    /// <summary>Son kullanılanlar — sırası gezginin
+    /// <see cref="ExplorerViewModel.RecentConnections"/> listesidir.</summary>
+    public IReadOnlyList<ConnectionCardItem> RecentConnections
+    {
+        get
+        {
+            // A fresh list is built on every read, so "when" labels are recomputed against the
+            // current time whenever a binding re-reads after a change notification.
+            return new ReadOnlyCollection<ConnectionCardItem>(Explorer.RecentConnections.Select(CreateItem).ToList());
+        }
+    }
+
+    /// <summary>Son kullanılan bağlantı var mı.</summary>
+    public bool HasRecentConnections => Explorer.RecentConnections.Count > 0;
+
+    /// <summary>
+    /// Shows at most FavoritesShown (6) favourites; FavoriteCount still reports the full number.
+    /// </summary>
+    public IReadOnlyList<ConnectionCardItem> FavoriteConnections
+    {
+        get
+        {
+            var items = Explorer.FavoriteConnections
+                .Take(FavoritesShown)
+                .Select(CreateItem)
+                .ToList();
+
+            return new ReadOnlyCollection<ConnectionCardItem>(items);
+        }
+    }
+
+    /// <summary>Favori var mı.</summary>
+    public bool HasFavoriteConnections => Explorer.FavoriteConnections.Count > 0;
+
+    /// <summary>Toplam bağlantı sayısı.</summary>
+    public int ConnectionCount => Explorer.ConnectionCount;
+
+    public int FolderCount => Explorer.FolderCount;
+
+    public int FavoriteCount => Explorer.FavoriteConnections.Count;
+
+    /// <summary>Katalogda hiç bağlantı yoksa <c>true</c>.</summary>
+    public bool IsCatalogEmpty => Explorer.ConnectionCount == 0;
+
+
+    [RelayCommand]
+    private void RevealConnection(ConnectionCardItem? item)
+    {
+        if (item is not null)
+        {
+            Explorer.RevealConnection(item.Id);
+        }
+    }
+
+    /// <summary>
+    /// Concurrent runs are allowed so a slow connection does not block opening another card
+    /// meanwhile.
+    /// </summary>
+    [RelayCommand(AllowConcurrentExecutions = true)]
+    private async Task ConnectAsync(ConnectionCardItem? item)
+    {
+        if (item is not null)
+        {
+            await Explorer.OpenConnectionAsync(item.Connection);
+        }
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            Explorer.CatalogChanged -= OnCatalogChanged;
+            PropertyChanged -= OnSelfPropertyChanged;
+        }
+
+        base.Dispose(disposing);
+    }
+
+    /// <summary>
+    /// The stored time is UTC and the comparison is made in local time, so "today" and "yesterday"
+    /// follow the user's calendar day. A delta under one minute, including a future time, gives
+    /// "just now".
+    /// </summary>
+    internal static string FormatRelative(System.DateTime utc, System.DateTimeOffset now, ILocalizer localizer)
+    {
+        var local = utc.ToLocalTime();
+        var nowLocal = now.LocalDateTime;
+        var delta = nowLocal - local;
+
+        var culture = CultureInfo.CurrentCulture;
+
+        if (delta < System.TimeSpan.FromMinutes(1))
+        {
+            return localizer["Welcome.When.JustNow"];
+        }
+
+        if (delta < System.TimeSpan.FromHours(1))
+        {
+            // The minutes value is truncated: a delta of 59.9 minutes shows as 59.
+            return localizer.Format("Welcome.When.Minutes", (int)delta.TotalMinutes);
+        }
+
+        var time = local.ToString("t", culture);
+
+        if (local.Date == nowLocal.Date)
+        {
+            return localizer.Format("Welcome.When.Today", time);
+        }
+
+        // If the last connection was at 23:50 yesterday and now is 00:10, delta is 20 minutes and
+        // the minutes branch above wins before this check.
+        if (local.Date == nowLocal.Date.AddDays(-1))
+        {
+            return localizer.Format("Welcome.When.Yesterday", time);
+        }
+
+        // Covers the six days before yesterday by weekday name; seven or more days back falls
+        // through to the short date.
+        if (local.Date > nowLocal.Date.AddDays(-7))
+        {
+            return localizer.Format(
+                "Welcome.When.ThisWeek",
+                local.ToString("dddd", culture),
+                time);
+        }
+
+        return local.ToString("d", culture);
+    }
+
+    private ConnectionCardItem CreateItem(ConnectionEntry connection)
+    {
+        // The port is shown only when it is set and differs from the protocol default, e.g.
+        // host:2222 for SSH, while port 22 or 0 shows the host alone.
+        var address = connection.Port > 0 && connection.Port != ProtocolDefaults.GetDefaultPort(connection.Protocol)
+            ? string.Create(CultureInfo.InvariantCulture, $"{connection.Host}:{connection.Port}")
+            : connection.Host;
+
+        var when = connection.LastConnectedUtc is { } lastConnected
+            ? FormatRelative(lastConnected, _clock.GetLocalNow(), _localizer)
+            : string.Empty;
+
+        // An empty tooltip is used when the connection has never been opened; "F" gives the full
+        // local date and time.
+        var whenToolTip = connection.LastConnectedUtc
+            ?.ToLocalTime()
+            .ToString("F", CultureInfo.CurrentCulture) ?? string.Empty;
+
+        return new ConnectionCardItem(
+            connection,
+            address,
+            when,
+            whenToolTip,
+            Explorer.IsProtocolSupported(connection.Protocol));
+    }
+
+    /// <summary>
+    /// Only a change to selected triggers this; deselecting the tab does nothing.
+    /// </summary>
+    private void OnSelfPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        // Sekme seçildiğinde göreli zamanlar tazelensin diye listeler yeniden bildirilir.
+        if (e.PropertyName == nameof(IsSelected) && IsSelected)
+        {
+            OnPropertyChanged(nameof(RecentConnections));
+            OnPropertyChanged(nameof(FavoriteConnections));
+        }
+    }
+
+    /// <summary>
+    /// The property list below mirrors everything derived from the explorer catalogue; a new
+    /// derived property must be added here or its binding will not update.
+    /// </summary>
+    private void OnCatalogChanged(object? sender, System.EventArgs e)
+    {
+        OnPropertyChanged(nameof(RecentConnections));
+        OnPropertyChanged(nameof(HasRecentConnections));
+        OnPropertyChanged(nameof(FavoriteConnections));
+        OnPropertyChanged(nameof(HasFavoriteConnections));
+        OnPropertyChanged(nameof(ConnectionCount));
+        OnPropertyChanged(nameof(FolderCount));
+        OnPropertyChanged(nameof(FavoriteCount));
+        OnPropertyChanged(nameof(IsCatalogEmpty));
+    }
+}

@@ -1,0 +1,209 @@
+using System.IO;
+using System.Text;
+using CommunityToolkit.Mvvm.ComponentModel;
+using ZenmeTor.App.Services;
+using ZenmeTor.Core.Security;
+
+namespace ZenmeTor.App.ViewModels.Vault;
+
+/// <summary>Uno de los tipos de secreto que ofrece el cofre, con su rótulo ya localizado.</summary>
+public sealed record CredentialKindOption(CredentialKind Kind, string Label)
+{
+    /// <summary>
+    /// Lets a combo box show the label without a template.
+    /// </summary>
+    public override string ToString() => Label;
+}
+
+/// <summary>Alta o edición de una credencial del cofre: la contraseña o la clave SSH de un host.</summary>
+/// <remarks>
+/// El secreto se captura, se envía al cofre y se borra: nunca se expone lo ya guardado. Si el cuadro del
+/// secreto se queda vacío, no se envía ninguno.
+/// </remarks>
+public sealed partial class CredentialEditorViewModel : ObservableObject
+{
+    /// <summary>Tope de una clave privada. Las más holgadas –RSA de 8192 bits, PEM cifrado– caben con margen.</summary>
+    private const int MaxKeyFileSize = 64 * 1024;
+
+    private readonly IVaultService _vault;
+    private readonly ILocalizer _localizer;
+
+    /// <summary>La credencial que se edita; <c>null</c> si se da de alta.</summary>
+    private readonly CredentialSummary? _existing;
+
+    /// <summary>Lo leído de la clave privada; solo vive mientras se edita y se guarda.</summary>
+    private byte[]? _keyContent;
+
+    /// <summary>Edita una credencial, o crea una con <paramref name="existing"/> a <c>null</c>.</summary>
+    public CredentialEditorViewModel(CredentialSummary? existing, IVaultService vault, ILocalizer localizer)
+    {
+        // The constructor fills every displayed field from the summary. It never reads the stored
+        // secret, which stays in the vault.
+        _vault = vault;
+        _localizer = localizer;
+        _existing = existing;
+        Kinds = [
+            new CredentialKindOption(CredentialKind.Password, localizer["Credential.Kind.Password"]),
+            new CredentialKindOption(CredentialKind.SshKey, localizer["Credential.Kind.SshKey"])
+        ];
+        Title = localizer[existing is null ? "Credential.NewTitle" : "Credential.EditTitle"];
+        Name = existing?.Name ?? string.Empty;
+        Username = existing?.Username ?? string.Empty;
+        Domain = existing?.Domain ?? string.Empty;
+        // An existing credential keeps its kind, and a new one starts as a password. First throws
+        // if the kind is missing from Kinds.
+        SelectedKind = Kinds.First(k => k.Kind == (existing?.Kind ?? CredentialKind.Password));
+        // Only says whether a key is already stored. The key bytes are never loaded back.
+        KeyFileText = existing?.Kind == CredentialKind.SshKey
+            ? localizer["Credential.KeyStored"]
+            : localizer["Credential.NoKey"];
+        ErrorMessage = string.Empty;
+    }
+
+    /// <summary>Título de la ventana.</summary>
+    public string Title { get; }
+
+    /// <summary>Si se está dando de alta.</summary>
+    public bool IsNew => _existing is null;
+
+    /// <summary>Lo que se escribe en el cuadro del secreto: el actual, o dejar en blanco para conservarlo.</summary>
+    public string SecretHint => _localizer[IsNew ? "Credential.SecretHintNew" : "Credential.SecretHintEdit"];
+
+    /// <summary>Los tipos de secreto que ofrece el cofre.</summary>
+    public IReadOnlyList<CredentialKindOption> Kinds { get; }
+
+    /// <summary>El tipo elegido; de él cuelgan los campos que se muestran.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsPassword), nameof(IsSshKey))]
+    public partial CredentialKindOption SelectedKind { get; set; }
+
+    public bool IsPassword => SelectedKind.Kind == CredentialKind.Password;
+
+    public bool IsSshKey => SelectedKind.Kind == CredentialKind.SshKey;
+
+    /// <summary>Nombre con el que se reconoce la credencial.</summary>
+    [ObservableProperty]
+    public partial string Name { get; set; }
+
+    /// <summary>Usuario al que pertenece la credencial.</summary>
+    [ObservableProperty]
+    public partial string Username { get; set; }
+
+    /// <summary>Dominio del usuario; solo se guarda con las contraseñas.</summary>
+    [ObservableProperty]
+    public partial string Domain { get; set; }
+
+    /// <summary>Lo que se sabe de la clave privada ya importada.</summary>
+    [ObservableProperty]
+    public partial string KeyFileText { get; private set; }
+
+    /// <summary>Si se quita la frase de paso de la clave, en vez de cambiarla.</summary>
+    [ObservableProperty]
+    public partial bool RemovePassphrase { get; set; }
+
+    /// <summary>Mensaje de error; vacío si no hay.</summary>
+    [ObservableProperty]
+    public partial string ErrorMessage { get; private set; }
+
+    /// <summary>Lee un archivo de clave privada para el secreto.</summary>
+    public void LoadKeyFile(string path)
+    {
+        // Only file-access failures are turned into a message. Any other exception propagates.
+        try
+        {
+            FileInfo file = new(path);
+            // Empty files, oversized files and missing files are all rejected before reading. In
+            // that case any key loaded earlier is kept.
+            if (!file.Exists || file.Length == 0 || file.Length > MaxKeyFileSize)
+            {
+                ErrorMessage = _localizer["Credential.Error.KeyFile"];
+                return;
+            }
+            // Once past the size check, the previous key is wiped before it is replaced. If
+            // reading then fails, no key remains.
+            ClearKey();
+            _keyContent = File.ReadAllBytes(path);
+            // Comprobación de cordura: el archivo tiene que parecer una clave, no cualquier otra cosa.
+            string head = Encoding.ASCII.GetString(_keyContent, 0, Math.Min(_keyContent.Length, 128));
+            // Checks only the first 128 bytes, or fewer for a short file. A PEM or OpenSSH header
+            // and a PuTTY header both pass.
+            if (!head.Contains("PRIVATE KEY", StringComparison.Ordinal)
+                && !head.Contains("PuTTY-User-Key-File", StringComparison.Ordinal))
+            {
+                // A rejected file is wiped straight away, so it does not linger until the next
+                // save.
+                ClearKey();
+                ErrorMessage = _localizer["Credential.Error.NotAKey"];
+                return;
+            }
+            KeyFileText = _localizer.Format("Credential.KeyImported", file.Name);
+            ErrorMessage = string.Empty;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            ErrorMessage = ex.Message;
+        }
+    }
+
+    /// <summary>Guarda la credencial, cifrándola en el cofre. El qué se guarda se lee del VM y de los cuadros.</summary>
+    public async Task<bool> SaveAsync(char[] password, char[] passphrase)
+    {
+        ArgumentNullException.ThrowIfNull(password);
+        ArgumentNullException.ThrowIfNull(passphrase);
+        byte[]? secret = null;
+        byte[]? pass = null;
+        try
+        {
+            // A blank box leaves secret null, which tells the vault to keep the stored secret. A
+            // password is only sent for the password kind, and key bytes only for the SSH key
+            // kind.
+            if (IsPassword && password.Length is not 0)
+                secret = Encoding.UTF8.GetBytes(password);
+            else if (IsSshKey && _keyContent is not null)
+                secret = [.. _keyContent];
+            // Passphrase has three states. Typed text means set it. Blank with RemovePassphrase
+            // means remove it, sent as an empty array. Blank otherwise means keep it, sent as
+            // null.
+            if (IsSshKey)
+                pass = passphrase.Length is not 0
+                    ? Encoding.UTF8.GetBytes(passphrase)
+                    : (RemovePassphrase ? [] : null);
+            await _vault.SaveCredentialAsync(new CredentialDraft
+            {
+                Id = _existing?.Id,
+                Name = Name,
+                Kind = SelectedKind.Kind,
+                Username = Username,
+                Domain = IsPassword ? Domain : null,
+                Secret = secret,
+                Passphrase = pass
+            });
+            // The key is wiped only after a successful save, so a failed save can be retried
+            // without reloading the file.
+            ClearKey();
+            return true;
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
+        {
+            ErrorMessage = ex.Message;
+            return false;
+        }
+        finally
+        {
+            // Both input buffers are cleared on every path, including failures. Callers must not
+            // reuse them afterwards.
+            Array.Clear(password);
+            Array.Clear(passphrase);
+        }
+    }
+
+    /// <summary>Borra de memoria lo leído de la clave privada.</summary>
+    public void ClearKey()
+    {
+        if (_keyContent is not null)
+        {
+            Array.Clear(_keyContent);
+            _keyContent = null;
+        }
+    }
+}
