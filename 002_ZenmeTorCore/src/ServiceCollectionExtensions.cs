@@ -3,7 +3,6 @@ using Microsoft.Extensions.DependencyInjection;
 using ZenmeTor.Core.Protocols;
 using ZenmeTor.Core.Security;
 using ZenmeTor.Core.Sessions;
-using ZenmeTor.Core.Ssh;
 
 namespace ZenmeTor.Core;
 

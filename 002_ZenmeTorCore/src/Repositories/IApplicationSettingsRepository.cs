@@ -9,10 +9,10 @@ public interface IApplicationSettingsRepository
     /// <returns>
     /// La valeur associée, ou <c>null</c> si la clé est inconnue.
     /// </returns>
-    Task<string?> GetAsync(string key, CancellationToken cancellationToken);
+    Task<string?> GetAsync(string key, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Keys are expected to come from SettingKeys.
     /// </summary>
-    Task SetAsync(string key, string value, CancellationToken cancellationToken);
+    Task SetAsync(string key, string? value, CancellationToken cancellationToken = default);
 }

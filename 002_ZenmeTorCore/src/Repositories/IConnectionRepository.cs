@@ -9,7 +9,7 @@ namespace ZenmeTor.Core.Repositories;
 public interface IConnectionRepository
 {
     /// <summary>Charge l'arborescence et la liste plate en une passe.</summary>
-    Task<ConnectionCatalog> GetCatalogAsync(CancellationToken cancellationToken);
+    Task<ConnectionCatalog> GetCatalogAsync(CancellationToken cancellationToken = default);
 
     /// <returns>La connexion, ou <c>null</c> si l'identifiant est inconnu.</returns>
     Task<ConnectionEntry?> GetConnectionAsync(Guid id, CancellationToken cancellationToken);

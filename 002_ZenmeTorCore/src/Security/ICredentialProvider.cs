@@ -13,5 +13,5 @@ public interface ICredentialProvider
     /// <summary>
     /// Résout l'identifiant en secret pour l'authentification.
     /// </summary>
-    Task<ResolvedCredential> GetCredentialAsync(Guid credentialId, CancellationToken cancellationToken);
+    Task<ResolvedCredential?> GetCredentialAsync(Guid credentialId, CancellationToken cancellationToken);
 }

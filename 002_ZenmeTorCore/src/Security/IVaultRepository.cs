@@ -4,7 +4,7 @@ namespace ZenmeTor.Core.Security;
 
 public interface IVaultRepository
 {
-    Task<VaultRecord> GetVaultAsync(CancellationToken cancellationToken);
+    Task<VaultRecord?> GetVaultAsync(CancellationToken cancellationToken);
     Task SaveVaultAsync(VaultRecord vault, CancellationToken cancellationToken);
     Task<IReadOnlyList<CredentialRecord>> GetCredentialsAsync(CancellationToken cancellationToken);
     Task<CredentialRecord?> GetCredentialAsync(Guid id, CancellationToken cancellationToken);

@@ -14,39 +14,39 @@ public interface IVaultService
 
     event EventHandler? StateChanged;
 
-    Task InitializeAsync(CancellationToken cancellationToken);
+    Task InitializeAsync(CancellationToken cancellationToken = default);
     /// <summary>
     /// Password arguments are char arrays rather than strings so callers can clear them after use.
     /// </summary>
-    Task CreateAsync(char[] masterPassword, CancellationToken cancellationToken);
-    Task<bool> UnlockAsync(char[] masterPassword, CancellationToken cancellationToken);
+    Task CreateAsync(char[] masterPassword, CancellationToken cancellationToken = default);
+    Task<bool> UnlockAsync(char[] masterPassword, CancellationToken cancellationToken = default);
     void Lock();
     void NotifyActivity();
     /// <summary>
     /// Returns false when the current password is wrong, as UnlockAsync and
     /// RemoveMasterPasswordAsync do.
     /// </summary>
-    Task<bool> ChangeMasterPasswordAsync(char[] currentPassword, char[] newPassword, CancellationToken cancellationToken);
+    Task<bool> ChangeMasterPasswordAsync(char[] currentPassword, char[] newPassword, CancellationToken cancellationToken = default);
     /// <summary>
     /// Creates a vault with no master password, so HasMasterPassword reads false afterwards.
     /// </summary>
-    Task CreateWithoutMasterPasswordAsync(CancellationToken cancellationToken);
-    Task SetMasterPasswordAsync(char[] newPassword, CancellationToken cancellationToken);
-    Task<bool> RemoveMasterPasswordAsync(char[] currentPassword, CancellationToken cancellationToken);
-    Task SetAutoLockMinutesAsync(int minutes, CancellationToken cancellationToken);
-    Task ResetAsync(CancellationToken cancellationToken);
-    Task<IReadOnlyList<CredentialSummary>> GetCredentialsAsync(CancellationToken cancellationToken);
-    Task<Guid> SaveCredentialAsync(CredentialDraft draft, CancellationToken cancellationToken);
-    Task DeleteCredentialAsync(Guid id, CancellationToken cancellationToken);
-    Task<IReadOnlyList<PasswordHistoryEntry>> GetPasswordHistoryAsync(Guid credentialId, CancellationToken cancellationToken);
+    Task CreateWithoutMasterPasswordAsync(CancellationToken cancellationToken = default);
+    Task SetMasterPasswordAsync(char[] newPassword, CancellationToken cancellationToken = default);
+    Task<bool> RemoveMasterPasswordAsync(char[] currentPassword, CancellationToken cancellationToken = default);
+    Task SetAutoLockMinutesAsync(int minutes, CancellationToken cancellationToken = default);
+    Task ResetAsync(CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<CredentialSummary>> GetCredentialsAsync(CancellationToken cancellationToken = default);
+    Task<Guid> SaveCredentialAsync(CredentialDraft draft, CancellationToken cancellationToken = default);
+    Task DeleteCredentialAsync(Guid id, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<PasswordHistoryEntry>> GetPasswordHistoryAsync(Guid credentialId, CancellationToken cancellationToken = default);
     /// <summary>
     /// Returns plaintext as a char array that the caller can clear once it has been used.
     /// </summary>
-    Task<char[]> RevealPasswordAsync(Guid credentialId, CancellationToken cancellationToken);
-    Task<char[]> RevealHistoryPasswordAsync(Guid historyId, CancellationToken cancellationToken);
+    Task<char[]> RevealPasswordAsync(Guid credentialId, CancellationToken cancellationToken = default);
+    Task<char[]> RevealHistoryPasswordAsync(Guid historyId, CancellationToken cancellationToken = default);
     /// <summary>
     /// Restores the password kept in a history entry as the credential's current password.
     /// </summary>
-    Task RestorePasswordAsync(Guid historyId, CancellationToken cancellationToken);
-    Task ClearPasswordHistoryAsync(Guid credentialId, CancellationToken cancellationToken);
+    Task RestorePasswordAsync(Guid historyId, CancellationToken cancellationToken = default);
+    Task ClearPasswordHistoryAsync(Guid credentialId, CancellationToken cancellationToken = default);
 }

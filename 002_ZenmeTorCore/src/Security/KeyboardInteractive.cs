@@ -7,4 +7,4 @@ namespace ZenmeTor.Core.Security;
 /// </summary>
 public sealed record KeyboardInteractivePrompt(string Request, bool IsEchoed);
 
-public sealed record KeyboardInteractiveRequest(string ConnectionName, string Instruction, IReadOnlyList<KeyboardInteractivePrompt> Prompts);
+public sealed record KeyboardInteractiveRequest(string ConnectionName, string? Instruction, IReadOnlyList<KeyboardInteractivePrompt> Prompts);

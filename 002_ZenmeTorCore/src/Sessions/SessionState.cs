@@ -5,6 +5,7 @@ public enum SessionState
     Created,
     Connecting,
     Connected,
+    Reconnecting,
     Suspended,
     Disconnecting,
     Disconnected,
