@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
-using ZenmeTor.Core.Credentials;
 using ZenmeTor.Core.Models;
 using ZenmeTor.Security;
 
@@ -42,7 +41,7 @@ public sealed class ImportPackage
     internal ExportFileDto File { get; }
 
     public DateTime ExportedUtc => File.ExportedUtc;
-    public string Application => File.Application;
+    public string? Application => File.Application;
     public int FolderCount => File.Folders.Count;
     public int ConnectionCount => File.Connections.Count;
     /// <summary>

@@ -51,7 +51,7 @@ public sealed class ConfigurationTransferService(IConnectionRepository connectio
     }
 
     /// <summary>Charge un export depuis <paramref name="input"/> (validation du format uniquement).</summary>
-    public async Task<ImportPackage> ReadAsync(Stream input, CancellationToken cancellationToken)
+    public async Task<ImportPackage> ReadAsync(Stream input, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(input);
         // The size check is skipped for non-seekable streams. The limit is 50 × 1024 × 1024 =
@@ -92,7 +92,7 @@ public sealed class ConfigurationTransferService(IConnectionRepository connectio
     }
 
     /// <summary>Évalue l’impact d’un import sans rien modifier (nombre de doublons, connexions invalides).</summary>
-    public async Task<ImportPreview> PreviewAsync(ImportPackage package, CancellationToken cancellationToken)
+    public async Task<ImportPreview> PreviewAsync(ImportPackage package, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(package);
         ConnectionCatalog catalog = await connections.GetCatalogAsync(cancellationToken).ConfigureAwait(false);
@@ -263,7 +263,7 @@ public sealed class ConfigurationTransferService(IConnectionRepository connectio
 
                 // The auto-lock value is applied only when a vault exists. A value that does not
                 // parse as an int is skipped.
-                if (exportedSettings.TryGetValue("vault.autoLockMinutes", out string? autoLock) && int.TryParse(autoLock, out int minutes) && vault.State != VaultState.Missing)
+                if (exportedSettings.TryGetValue("vault.autoLockMinutes", out string? autoLock) && int.TryParse(autoLock, out int minutes) && vault.State != VaultState.NotConfigured)
                 {
                     await vault.SetAutoLockMinutesAsync(minutes, cancellationToken).ConfigureAwait(false);
                 }
@@ -364,7 +364,7 @@ public sealed class ConfigurationTransferService(IConnectionRepository connectio
             result["ui.theme"] = theme;
         }
 
-        if (vault.State != VaultState.Missing)
+        if (vault.State != VaultState.NotConfigured)
         {
             // Invariant formatting keeps the number free of culture-specific characters.
             result["vault.autoLockMinutes"] = vault.AutoLockMinutes.ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -396,7 +396,7 @@ public sealed class ConfigurationTransferService(IConnectionRepository connectio
 
             // A private key's bytes are copied out, and a password is encoded as UTF-8. Both
             // copies are wiped below once base64 has been taken.
-            byte[]? secret = summary.Kind == CredentialKind.PrivateKey ? resolved.PrivateKey.ToArray() : Utf8(resolved.Password);
+            byte[]? secret = summary.Kind == CredentialKind.SshPrivateKey ? resolved.PrivateKey.ToArray() : Utf8(resolved.Password);
             byte[]? passphrase = resolved.Passphrase.IsEmpty ? null : Utf8(resolved.Passphrase);
             try
             {

@@ -56,7 +56,7 @@ public sealed class VaultService : IVaultService, ICredentialProvider, IDisposab
             {
                 if (_vault is null)
                 {
-                    return VaultState.NotCreated;
+                    return VaultState.NotConfigured;
                 }
 
                 // The key's presence decides whether the vault is locked or unlocked, because Lock
@@ -558,7 +558,7 @@ public sealed class VaultService : IVaultService, ICredentialProvider, IDisposab
             }
 
             // Un mot de passe de compte n'a pas de passphrase associée
-            if (draft.Kind != CredentialKind.SshKey)
+            if (draft.Kind != CredentialKind.SshPrivateKey)
             {
                 passphraseEnvelope = null;
             }
@@ -627,7 +627,7 @@ public sealed class VaultService : IVaultService, ICredentialProvider, IDisposab
             // An SSH key secret is returned as bytes and its passphrase as chars. A password is
             // returned as chars only. The ToArray and GetChars copies outlive the finally block,
             // which wipes only the decrypted buffers.
-            return record.Kind == CredentialKind.SshKey
+            return record.Kind == CredentialKind.SshPrivateKey
                 ? new ResolvedCredential(record.Kind, record.Username, record.Domain, null, secret?.ToArray(), passphrase is null ? null : Encoding.UTF8.GetChars(passphrase))
                 : new ResolvedCredential(record.Kind, record.Username, record.Domain, secret is null ? null : Encoding.UTF8.GetChars(secret), null, null);
         }
@@ -801,7 +801,7 @@ public sealed class VaultService : IVaultService, ICredentialProvider, IDisposab
             throw new ArgumentException("Le secret est trop volumineux.", nameof(draft));
         }
 
-        if (draft.Kind == CredentialKind.SshKey && string.IsNullOrWhiteSpace(draft.Username))
+        if (draft.Kind == CredentialKind.SshPrivateKey && string.IsNullOrWhiteSpace(draft.Username))
         {
             throw new ArgumentException("Un nom d'utilisateur est requis pour une clé SSH.", nameof(draft));
         }
