@@ -36,17 +36,14 @@ public static class Glyphs
     public const string CollapseAll = "\uE70E";
 
     /// <summary>
-    /// Sftp and LocalFolder share the open-folder glyph; any protocol value not listed falls back
-    /// to the info glyph instead of throwing.
+    /// Sftp takes the open-folder glyph; any protocol value not listed falls back to the info glyph
+    /// instead of throwing.
     /// </summary>
     public static string ForProtocol(ProtocolType protocol) => protocol switch
     {
         ProtocolType.Rdp => Monitor,
         ProtocolType.Ssh => Terminal,
         ProtocolType.Sftp => FolderOpen,
-        ProtocolType.VmConnect => Laptop,
-        ProtocolType.LocalFolder => FolderOpen,
-        ProtocolType.Custom => Lock,
         _ => Info
     };
 }

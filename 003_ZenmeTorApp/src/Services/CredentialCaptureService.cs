@@ -129,7 +129,7 @@ public sealed class CredentialCaptureService : IDisposable
             var credentialId = await _vault.SaveCredentialAsync(new CredentialDraft
             {
                 Name = connectionName,
-                Kind = CredentialKind.Login,
+                Kind = CredentialKind.Password,
                 Username = username,
                 Domain = domain,
                 Secret = secret,

@@ -22,7 +22,7 @@ public sealed class VaultUnlockPromptService(IVaultService vault, IDialogService
         if (_vault.State == VaultState.Unlocked)
             return Task.FromResult(true);
 
-        if (_vault.State == VaultState.NotInitialized)
+        if (_vault.State == VaultState.NotConfigured)
             return Task.FromResult(false);
 
         // Sans mot de passe maître, déblocage direct avec un mot de passe vide.

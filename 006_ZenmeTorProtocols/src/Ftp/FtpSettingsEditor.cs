@@ -2,7 +2,7 @@ using System.Globalization;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZenmeTor.Core.Models;
-using ZenmeTor.Protocols.Rdp;
+using ZenmeTor.Protocols.Presentation;
 using ZenmeTor.Protocols.Views;
 
 namespace ZenmeTor.Protocols.Ftp;

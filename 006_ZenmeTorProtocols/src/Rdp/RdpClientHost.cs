@@ -104,3 +104,41 @@ public sealed class RdpClientHost : System.Windows.Forms.AxHost
         base.Dispose(disposing);
     }
 }
+
+/// <summary>Événements du contrôle relayés par <see cref="RdpEventSink"/>.</summary>
+public enum RdpEvent
+{
+    Connecting,
+    Connected,
+    LoginComplete,
+    Disconnected,
+    EnterFullScreen,
+    LeaveFullScreen,
+    FatalError,
+    Warning,
+    RemoteDesktopSizeChange,
+    LogonError,
+    AutoReconnected,
+}
+
+/// <summary>
+/// Interface d'événements (dispinterface) du contrôle Bureau à distance, réduite aux événements
+/// que la session écoute ; le contrôle appelle chaque méthode par son DISPID.
+/// </summary>
+[ComImport]
+[Guid("336D5562-EFA8-482E-8CB3-C5C0FC7A7DB6")]
+[InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+public interface IMsTscAxEvents
+{
+    [DispId(1)] void OnConnecting();
+    [DispId(2)] void OnConnected();
+    [DispId(3)] void OnLoginComplete();
+    [DispId(4)] void OnDisconnected(int discReason);
+    [DispId(5)] void OnEnterFullScreenMode();
+    [DispId(6)] void OnLeaveFullScreenMode();
+    [DispId(10)] void OnFatalError(int errorCode);
+    [DispId(11)] void OnWarning(int warningCode);
+    [DispId(12)] void OnRemoteDesktopSizeChange(int width, int height);
+    [DispId(22)] void OnLogonError(int lError);
+    [DispId(33)] void OnAutoReconnected();
+}

@@ -19,7 +19,7 @@ internal sealed class RdpSession : IConnectionSession, IFullScreenSession
     private readonly RdpSettings _settings;
     private readonly IConnectionPrompts _prompts;
     private readonly ILogger _logger;
-    private readonly StoredCredentialResolver _storedCredentials;
+    private readonly StoredCredentialResolver? _storedCredentials;
     private readonly TaskCompletionSource<RdpClientHost> _hostReady =
         new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly System.Windows.Forms.Timer _resizeTimer = new() { Interval = 350 };
@@ -119,31 +119,24 @@ internal sealed class RdpSession : IConnectionSession, IFullScreenSession
     {
         SetState(SessionState.Connecting, $"Connexion RDP en cours pour {Connection.Host}…");
 
-        ResolvedCredential? storedCredential =
-            _storedCredentials is null ? null : await _storedCredentials.ResolveAsync(Connection, cancellationToken);
-        // A reusable stored credential is used as it is. A non-reusable one keeps its password
-        // only in the last argument, and the prompt below is then shown.
-        var credential = new CredentialPromptResult(
-            storedCredential?.IsReusable == true,
-            storedCredential?.IsReusable == true,
-            storedCredential?.Password,
-            storedCredential?.IsReusable == true ? null : storedCredential?.Password);
-
-        if (!credential.IsReusable)
+        using ResolvedCredential? storedCredential =
+            _storedCredentials is null ? null : await _storedCredentials.TryResolveAsync(Connection, cancellationToken);
+        // A stored credential with a password is used as it is. Without one, the prompt below is
+        // shown.
+        using CredentialPromptResult? credential = storedCredential is { Password.IsEmpty: false }
+            ? new CredentialPromptResult(storedCredential.Username ?? string.Empty, storedCredential.Password.ToArray())
+            : await _prompts.PromptCredentialAsync(new CredentialPromptRequest(
+                Connection.Name, Connection.Host, Connection.Username, AskUsername: true, SecretLabel: "Mot de passe",
+                Message: $"Authentifier {Connection.Name}", ConnectionId: Connection.Id), cancellationToken);
+        if (credential is null)
         {
-            credential = await _prompts.RequestCredentialsAsync(new CredentialPromptRequest(
-                Connection, Connection.Username, RequiresFullCredentials: true,
-                Message: $"Authentifier {Connection.Name}"), cancellationToken);
-            if (!credential.IsReusable)
-            {
-                SetState(SessionState.Disconnected, "Connexion RDP annulée");
-                throw new OperationCanceledException("La connexion RDP a été annulée avant l'authentification.");
-            }
+            SetState(SessionState.Disconnected, "Connexion RDP annulée");
+            throw new OperationCanceledException("La connexion RDP a été annulée avant l'authentification.");
         }
 
         (string? username, string? domain) = SplitUser(
             string.IsNullOrWhiteSpace(credential.Username) ? Connection.Username : credential.Username,
-            Connection.Domain);
+            _settings.Domain ?? storedCredential?.Domain);
 
         // This is created before waiting for the host, so events raised once the host is attached
         // can find a completion to signal.
@@ -189,7 +182,7 @@ internal sealed class RdpSession : IConnectionSession, IFullScreenSession
         }
         catch (Exception exception)
         {
-            SetState(SessionState.Faulted, exception.Message);
+            SetState(SessionState.Failed, exception.Message);
             throw;
         }
         finally
@@ -206,7 +199,7 @@ internal sealed class RdpSession : IConnectionSession, IFullScreenSession
     public async Task DisconnectAsync(CancellationToken cancellationToken)
     {
         RdpClientHost? host = _host;
-        if (host is null || State is SessionState.Idle or SessionState.Disconnected or SessionState.Faulted)
+        if (host is null || State is SessionState.Created or SessionState.Disconnected or SessionState.Failed)
         {
             return;
         }
@@ -308,7 +301,7 @@ internal sealed class RdpSession : IConnectionSession, IFullScreenSession
         return (typed, string.IsNullOrWhiteSpace(domain) ? null : domain.Trim());
     }
 
-    private static string? FormatUser(string? user, string? domain) =>
+    internal static string? FormatUser(string? user, string? domain) =>
         user is null ? null : domain is null ? user : domain + "\\" + user;
 
     /// <summary>
@@ -401,7 +394,7 @@ internal sealed class RdpSession : IConnectionSession, IFullScreenSession
         secured.KeyboardHookMode = (int)_settings.KeyboardMode;
 
         // La passerelle RD Gateway se règle sur l'hôte de transport du contrôle.
-        if (_settings.GatewayMode != RdpGatewayMode.Disabled &&
+        if (_settings.GatewayMode != RdpGatewayMode.None &&
             !string.IsNullOrWhiteSpace(_settings.GatewayHost))
         {
             dynamic transport = client.TransportSettings4;

@@ -43,7 +43,7 @@ public sealed partial class RdpSettingsEditor : ObservableObject, IProtocolSetti
         // Order sets the display order only; selection matches by value, not position.
         ResolutionModes = new[]
         {
-            new Choice<RdpResolutionMode>(RdpResolutionMode.FitToWindow, "Adapter à l'onglet (automatique)"),
+            new Choice<RdpResolutionMode>(RdpResolutionMode.ViewportAdaptive, "Adapter à l'onglet (automatique)"),
             new Choice<RdpResolutionMode>(RdpResolutionMode.Fixed, "Résolution fixe"),
             new Choice<RdpResolutionMode>(RdpResolutionMode.FullScreen, "Plein écran"),
         };

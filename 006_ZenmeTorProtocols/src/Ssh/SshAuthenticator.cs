@@ -6,6 +6,7 @@ using Renci.SshNet;
 using Renci.SshNet.Common;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -169,7 +170,7 @@ internal sealed class SshAuthenticator
                 username = string.IsNullOrWhiteSpace(username) ? stored.Username : username;
                 EnsureUsername(username);
 
-                if (stored.Kind == CredentialKind.PrivateKey && !stored.PrivateKey.IsEmpty)
+                if (stored.Kind == CredentialKind.SshPrivateKey && !stored.PrivateKey.IsEmpty)
                 {
                     var keyFile = await LoadStoredKeyAsync(stored, scope, token).ConfigureAwait(false);
                     scope.KeyFile = keyFile;
@@ -178,7 +179,7 @@ internal sealed class SshAuthenticator
 
                 // A stored credential of another kind, or with an empty secret, falls through to
                 // the requested mode below instead of failing.
-                if (stored.Kind == CredentialKind.UsernamePassword && !stored.Password.IsEmpty)
+                if (stored.Kind == CredentialKind.Password && !stored.Password.IsEmpty)
                 {
                     // Encoded into an exactly sized array so the whole buffer is the password and
                     // can be zeroed by the scope; for example "héllo" gives 6 bytes, because é
@@ -231,7 +232,7 @@ internal sealed class SshAuthenticator
         }
     }
 
-    private static void EnsureUsername(string username)
+    private static void EnsureUsername([NotNull] string? username)
     {
         if (string.IsNullOrWhiteSpace(username))
             throw new ConnectionFailedException(
@@ -357,11 +358,11 @@ internal sealed class SshAuthenticator
                 _connection.Host, _connection.Port, e.HostKeyName, e.FingerPrintSHA256, token)
                 .GetAwaiter().GetResult();
 
-            if (result.Status == HostKeyStatus.Accepted)
+            if (result.Status == HostKeyStatus.Trusted)
             {
                 e.CanTrust = true;
-                // Accepted keys are only marked as seen; KnownHostId is expected to be set
-                // whenever the status is Accepted.
+                // Trusted keys are only marked as seen; KnownHostId is expected to be set
+                // whenever the status is Trusted.
                 _hostKeys.MarkSeenAsync(result.KnownHostId!.Value, token).GetAwaiter().GetResult();
                 return;
             }

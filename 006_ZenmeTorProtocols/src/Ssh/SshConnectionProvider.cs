@@ -45,7 +45,7 @@ public sealed class SshConnectionProvider : IConnectionProvider
     public IProtocolSettings CreateDefaultSettings() => new SshSettings();
 
     /// <summary>Désérialise des paramètres SSH depuis du JSON.</summary>
-    public IProtocolSettings DeserializeSettings(string json) => SshSettings.Deserialize(json);
+    public IProtocolSettings DeserializeSettings(string? json) => SshSettings.Deserialize(json);
 
     /// <summary>Sérialise des paramètres SSH en JSON.</summary>
     public string SerializeSettings(IProtocolSettings settings)

@@ -7,7 +7,7 @@ namespace ZenmeTor.Protocols.Ssh;
 public sealed class SshSettingsEditorFactory : IProtocolSettingsEditorFactory
 {
     /// <inheritdoc />
-    public ProtocolType Protocol => ProtocolType.Ssh2;
+    public ProtocolType Protocol => ProtocolType.Ssh;
 
     /// <inheritdoc />
     public IProtocolSettingsEditor Create(string? settingsJson) =>

@@ -41,7 +41,7 @@ public sealed class VncConnectionProvider : IConnectionProvider
     public IProtocolSettings CreateDefaultSettings() => new VncSettings();
 
     /// <inheritdoc />
-    public IProtocolSettings DeserializeSettings(string json) => VncSettings.Deserialize(json);
+    public IProtocolSettings DeserializeSettings(string? json) => VncSettings.Deserialize(json);
 
     /// <inheritdoc />
     public string SerializeSettings(IProtocolSettings settings)

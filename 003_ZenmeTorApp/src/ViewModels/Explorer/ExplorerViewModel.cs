@@ -252,6 +252,19 @@ public sealed partial class ExplorerViewModel : ObservableObject
         return options;
     }
 
+    /// <summary>
+    /// Vrai si le nœud peut être déposé dans le dossier cible (null : la racine) : en mode
+    /// classique seulement, ailleurs que là où il est déjà, et, pour un dossier, ni en lui-même
+    /// ni dans l'un de ses descendants.
+    /// </summary>
+    public bool CanMove(TreeNodeViewModel source, Guid? targetFolderId) => CanDragDrop && source switch
+    {
+        ConnectionNodeViewModel node => node.Connection.FolderId != targetFolderId,
+        FolderNodeViewModel node => node.Folder.ParentId != targetFolderId
+            && (targetFolderId is not { } target || !FolderHierarchy.IsSelfOrDescendant(_catalog.Folders, node.Id, target)),
+        _ => false
+    };
+
     /// <summary>Déplace un noeud existant dans un dossier, ou à la racine si la cible est null.</summary>
     public async Task MoveAsync(TreeNodeViewModel source, Guid? targetFolderId)
     {
@@ -744,8 +757,8 @@ public sealed partial class ExplorerViewModel : ObservableObject
             FolderNodeViewModel node = new(
                 folder,
                 CountInFolder(folder.Id),
-                onSelectionChanged: OnNodeSelectionChanged,
-                onExpansionChanged: OnFolderExpansionChanged);
+                selectionChanged: OnNodeSelectionChanged,
+                expansionChanged: OnFolderExpansionChanged);
 
             foreach (ConnectionFolder child in foldersByParent[folder.Id])
             {
@@ -817,6 +830,9 @@ public sealed partial class ExplorerViewModel : ObservableObject
             SelectedNode = null;
         }
     }
+
+    /// <summary>Vrai quand une recherche ou un filtre de protocole restreint l'arborescence.</summary>
+    private bool IsFiltering => !string.IsNullOrWhiteSpace(SearchText) || SelectedProtocolFilter?.Protocol is not null;
 
     public bool HasFolders => AllFolders(Nodes).Any();
 

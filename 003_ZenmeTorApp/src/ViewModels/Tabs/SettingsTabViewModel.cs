@@ -120,7 +120,6 @@ public sealed partial class SettingsTabViewModel : TabViewModelBase
     public IReadOnlyList<PaletteOption> Palettes { get; }
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage(Justification = "Code généré : accès aux propriétés d'observation (déclaration partielle).")]
     private PaletteOption? _selectedPalette;
 
     /// <summary>Nuancier affiché pour une palette : couleur d'accentuation principale.</summary>
@@ -165,7 +164,7 @@ public sealed partial class SettingsTabViewModel : TabViewModelBase
     /// passe maître il n’y a rien à protéger (le coffre s’ouvre via Windows
     /// DPAPI au démarrage).
     /// </summary>
-    public bool IsVaultConfigured => _vault.State != VaultState.Uninitialized;
+    public bool IsVaultConfigured => _vault.State != VaultState.NotConfigured;
 
     /// <summary>
     /// Lock actions are enabled only when a master password exists; an unlocked vault without one
@@ -175,11 +174,9 @@ public sealed partial class SettingsTabViewModel : TabViewModelBase
         _vault.State == VaultState.Unlocked && _vault.HasMasterPassword;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage(Justification = "Code généré : accès aux propriétés d'observation (déclaration partielle).")]
     private AutoLockOption? _selectedAutoLock;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage(Justification = "Code généré : accès aux propriétés d'observation (déclaration partielle).")]
     private ThemeOption? _selectedTheme;
 
     /// <summary>

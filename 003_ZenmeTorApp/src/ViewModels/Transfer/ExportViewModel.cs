@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
@@ -32,12 +33,12 @@ public sealed partial class ExportViewModel : ObservableObject
         _logger = logger;
 
         Summary = localizer.Format("Export.Summary", connectionCount, folderCount);
-        // Credentials can be included only with a configured vault; a locked or absent vault only
+        // Credentials can be included only with an unlocked vault; a locked or absent vault only
         // changes the hint text.
-        CanIncludeCredentials = vault.State == VaultState.Configured;
+        CanIncludeCredentials = vault.State == VaultState.Unlocked;
         CredentialsHint = localizer[vault.State switch
         {
-            VaultState.Configured => "Export.CredentialsHint",
+            VaultState.Unlocked => "Export.CredentialsHint",
             VaultState.Locked => "Export.CredentialsLocked",
             _ => "Export.CredentialsNoVault",
         }];

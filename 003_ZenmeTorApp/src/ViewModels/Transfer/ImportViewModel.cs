@@ -48,14 +48,14 @@ public sealed partial class ImportViewModel : ObservableObject
 
         HasCredentials = package.HasCredentials;
         // Credentials can only be imported when the package carries them and the vault is
-        // configured; the checkbox default copies this value.
+        // unlocked; the checkbox default copies this value.
         CanImportCredentials = package.HasCredentials
-            && vault.State == VaultState.Configured;
+            && vault.State == VaultState.Unlocked;
         // The hint stays empty when the package has no credentials, so the view has nothing to
         // show.
         CredentialsHint = !package.HasCredentials
             ? string.Empty
-            : localizer[vault.State == VaultState.Configured
+            : localizer[vault.State == VaultState.Unlocked
                 ? "Import.CredentialsHint"
                 : "Import.CredentialsVaultLocked"];
         HasSettings = package.HasSettings;

@@ -44,7 +44,7 @@ public sealed partial class CredentialEditorViewModel : ObservableObject
         _existing = existing;
         Kinds = [
             new CredentialKindOption(CredentialKind.Password, localizer["Credential.Kind.Password"]),
-            new CredentialKindOption(CredentialKind.SshKey, localizer["Credential.Kind.SshKey"])
+            new CredentialKindOption(CredentialKind.SshPrivateKey, localizer["Credential.Kind.SshKey"])
         ];
         Title = localizer[existing is null ? "Credential.NewTitle" : "Credential.EditTitle"];
         Name = existing?.Name ?? string.Empty;
@@ -54,7 +54,7 @@ public sealed partial class CredentialEditorViewModel : ObservableObject
         // if the kind is missing from Kinds.
         SelectedKind = Kinds.First(k => k.Kind == (existing?.Kind ?? CredentialKind.Password));
         // Only says whether a key is already stored. The key bytes are never loaded back.
-        KeyFileText = existing?.Kind == CredentialKind.SshKey
+        KeyFileText = existing?.Kind == CredentialKind.SshPrivateKey
             ? localizer["Credential.KeyStored"]
             : localizer["Credential.NoKey"];
         ErrorMessage = string.Empty;
@@ -79,7 +79,7 @@ public sealed partial class CredentialEditorViewModel : ObservableObject
 
     public bool IsPassword => SelectedKind.Kind == CredentialKind.Password;
 
-    public bool IsSshKey => SelectedKind.Kind == CredentialKind.SshKey;
+    public bool IsSshKey => SelectedKind.Kind == CredentialKind.SshPrivateKey;
 
     /// <summary>Nombre con el que se reconoce la credencial.</summary>
     [ObservableProperty]

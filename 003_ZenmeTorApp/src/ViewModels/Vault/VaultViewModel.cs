@@ -347,7 +347,7 @@ public sealed partial class VaultViewModel : ObservableObject, IDisposable
                 {
                     Credentials.Add(new CredentialItem(
                         summary,
-                        _localizer[summary.Kind == CredentialKind.SshKey
+                        _localizer[summary.Kind == CredentialKind.SshPrivateKey
                             ? "Credential.Kind.SshKey"
                             : "Credential.Kind.Password"],
                         summary.Domain is null
@@ -394,7 +394,7 @@ public sealed partial class VaultViewModel : ObservableObject, IDisposable
         // Captured before the dialog because HasMasterPassword changes once a password is set,
         // which would otherwise pick the wrong confirmation message.
         var changing = HasMasterPassword;
-        if (_dialogs.ShowMasterPasswordDialog(changing ? MasterPasswordMode.Change : MasterPasswordMode.Create))
+        if (_dialogs.ShowMasterPasswordDialog(changing ? MasterPasswordMode.Change : MasterPasswordMode.Set))
         {
             _dialogs.ShowInfo(_localizer["Vault.WindowTitle"], _localizer[changing ? "Vault.PasswordChanged" : "Vault.PasswordSet"]);
             // Only the protection-related properties change; the lock state and the list stay as

@@ -64,14 +64,14 @@ public partial class HostKeyWindow : Window
         // saved without it.
         if (!_changed || VerifiedCheck.IsChecked == true)
         {
-            Decision = HostKeyDecision.TrustAndSave;
+            Decision = HostKeyDecision.AcceptAndSave;
             DialogResult = true;
         }
     }
 
     private void OnOnceClick(object sender, RoutedEventArgs e)
     {
-        Decision = HostKeyDecision.TrustOnce;
+        Decision = HostKeyDecision.AcceptOnce;
         DialogResult = true;
     }
 }

@@ -1,0 +1,99 @@
+using System.Drawing;
+using Microsoft.Extensions.DependencyInjection;
+using ZenmeTor.Core.Models;
+using ZenmeTor.Core.Repositories;
+using ZenmeTor.Core.Security;
+using ZenmeTor.Core.Sessions;
+using ZenmeTor.Protocols;
+using ZenmeTor.Protocols.Terminal;
+using ZenmeTor.Protocols.Vnc;
+using ZenmeTor.Tests.Support;
+
+namespace ZenmeTor.Tests.Vnc;
+
+/// <summary>Sessions VNC contre le Xvnc de tests/servers/vnc (127.0.0.1:5955, mot de passe zt-vnc1).</summary>
+public sealed class VncSessionTests
+{
+    [Fact]
+    public async Task Password_ConnectsAndReceivesTheWholeDesktop()
+    {
+        var prompts = new Prompts("zt-vnc1");
+        await using var host = await StartAsync(prompts);
+        var sessions = host.Get<ISessionManager>();
+        var firstUpdate = new TaskCompletionSource<Rectangle>(TaskCreationOptions.RunContinuationsAsynchronously);
+        // Subscribed when the tab would be, before the connection starts.
+        sessions.SessionOpened += (_, e) => ((VncSession)e.Session).FramebufferUpdated += (_, area) => firstUpdate.TrySetResult(area);
+
+        var vnc = (VncSession)await sessions.OpenAsync(await SaveAsync(host), default);
+        Assert.Equal(SessionState.Connected, vnc.State);
+        Assert.Equal("Mot de passe", Assert.Single(prompts.Requests).SecretLabel);
+        Assert.Equal((800, 600), (vnc.FramebufferWidth, vnc.FramebufferHeight));
+
+        Assert.Equal(new Rectangle(0, 0, 800, 600), await firstUpdate.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        lock (vnc.FramebufferLock)
+        {
+            // The -retro background alternates black and white pixels.
+            Assert.Contains(vnc.Framebuffer, b => b == 0xff);
+        }
+
+        await sessions.CloseAsync(vnc.Id, default);
+        Assert.Equal(SessionState.Disconnected, vnc.State);
+    }
+
+    [Fact]
+    public async Task WrongPassword_FailsTheSessionWithTheReason()
+    {
+        await using var host = await StartAsync(new Prompts("mauvais"));
+        var sessions = host.Get<ISessionManager>();
+        string? stateMessage = null;
+        sessions.SessionOpened += (_, e) => e.Session.StateChanged += (_, change) => stateMessage = change.Message;
+
+        var error = await Assert.ThrowsAsync<ConnectionFailedException>(async () =>
+            await sessions.OpenAsync(await SaveAsync(host), default));
+        Assert.Equal("Mot de passe VNC refusé par le serveur (Authentication failure).", error.Message);
+        Assert.Equal(SessionState.Failed, Assert.Single(sessions.Sessions).State);
+        Assert.Equal(error.Message, stateMessage);
+    }
+
+    private static Task<TestHost> StartAsync(Prompts prompts) => TestHost.StartAsync(configure: services =>
+    {
+        services.AddZenmeTorProtocols();
+        services.AddSingleton(new TerminalHostOptions(userDataFolder: Path.GetTempPath(), distributionRoot: AppContext.BaseDirectory));
+        services.AddSingleton<IConnectionPrompts>(prompts);
+        services.AddSingleton<IVaultUnlockPrompt>(prompts);
+    });
+
+    private static async Task<ConnectionEntry> SaveAsync(TestHost host)
+    {
+        var connection = new ConnectionEntry
+        {
+            Name = "Xvnc de test", Host = "127.0.0.1", Port = 5955, Protocol = ProtocolType.Vnc,
+            ProtocolSettingsJson = new VncSettings().Serialize(),
+        };
+        await host.Get<IConnectionRepository>().AddConnectionAsync(connection, default);
+        return connection;
+    }
+
+    /// <summary>Answers the password prompt as App's dialog would, with the password typed.</summary>
+    private sealed class Prompts(string password) : IConnectionPrompts, IVaultUnlockPrompt
+    {
+        public List<CredentialPromptRequest> Requests { get; } = [];
+
+        public Task<CredentialPromptResult?> PromptCredentialAsync(CredentialPromptRequest request, CancellationToken cancellationToken)
+        {
+            Requests.Add(request);
+            return Task.FromResult<CredentialPromptResult?>(new CredentialPromptResult(request.Username!, password.ToCharArray()));
+        }
+
+        public Task<HostKeyDecision> ConfirmHostKeyAsync(HostKeyPromptRequest request, CancellationToken cancellationToken) =>
+            throw new NotSupportedException();
+
+        public Task<IReadOnlyList<string>?> PromptKeyboardInteractiveAsync(KeyboardInteractiveRequest request, CancellationToken cancellationToken) =>
+            throw new NotSupportedException();
+
+        public Task<HostKeyDecision> ConfirmCertificateAsync(CertificatePromptRequest request, CancellationToken cancellationToken) =>
+            throw new NotSupportedException();
+
+        public Task<bool> EnsureUnlockedAsync(CancellationToken cancellationToken) => Task.FromResult(false);
+    }
+}
