@@ -2,7 +2,6 @@ using Microsoft.Extensions.DependencyInjection;
 using ZenmeTor.Core.Security;
 using ZenmeTor.Protocols;
 using ZenmeTor.Protocols.Terminal;
-using ZenmeTor.Protocols.Terminal;
 
 namespace ZenmeTor.Tests.Support;
 
@@ -18,7 +17,6 @@ public static class ProtocolTestHost
     public static Task<TestHost> StartAsync(TestPrompts prompts) => TestHost.StartAsync(configure: services =>
     {
         services.AddZenmeTorProtocols();
-        services.AddSingleton(new TerminalHostOptions(userDataFolder: Path.GetTempPath(), distributionRoot: AppContext.BaseDirectory));
         services.AddSingleton(new TerminalHostOptions(
             userDataFolder: Path.Combine(Path.GetTempPath(), "WebView2"),
             distributionRoot: Path.Combine(AppContext.BaseDirectory, "Terminal")));

@@ -1,11 +1,7 @@
 using System.Drawing;
-using Microsoft.Extensions.DependencyInjection;
 using ZenmeTor.Core.Models;
 using ZenmeTor.Core.Repositories;
-using ZenmeTor.Core.Security;
 using ZenmeTor.Core.Sessions;
-using ZenmeTor.Protocols;
-using ZenmeTor.Protocols.Terminal;
 using ZenmeTor.Protocols.Vnc;
 using ZenmeTor.Tests.Support;
 
@@ -17,8 +13,8 @@ public sealed class VncSessionTests
     [Fact]
     public async Task Password_ConnectsAndReceivesTheWholeDesktop()
     {
-        var prompts = new Prompts("zt-vnc1");
-        await using var host = await StartAsync(prompts);
+        var prompts = new TestPrompts("zt-vnc1");
+        await using var host = await ProtocolTestHost.StartAsync(prompts);
         var sessions = host.Get<ISessionManager>();
         var firstUpdate = new TaskCompletionSource<Rectangle>(TaskCreationOptions.RunContinuationsAsynchronously);
         // Subscribed when the tab would be, before the connection starts.
@@ -26,7 +22,7 @@ public sealed class VncSessionTests
 
         var vnc = (VncSession)await sessions.OpenAsync(await SaveAsync(host), default);
         Assert.Equal(SessionState.Connected, vnc.State);
-        Assert.Equal("Mot de passe", Assert.Single(prompts.Requests).SecretLabel);
+        Assert.Equal("Mot de passe", Assert.Single(prompts.Credentials).SecretLabel);
         Assert.Equal((800, 600), (vnc.FramebufferWidth, vnc.FramebufferHeight));
 
         Assert.Equal(new Rectangle(0, 0, 800, 600), await firstUpdate.Task.WaitAsync(TimeSpan.FromSeconds(10)));
@@ -43,7 +39,7 @@ public sealed class VncSessionTests
     [Fact]
     public async Task WrongPassword_FailsTheSessionWithTheReason()
     {
-        await using var host = await StartAsync(new Prompts("mauvais"));
+        await using var host = await ProtocolTestHost.StartAsync(new TestPrompts("mauvais"));
         var sessions = host.Get<ISessionManager>();
         string? stateMessage = null;
         sessions.SessionOpened += (_, e) => e.Session.StateChanged += (_, change) => stateMessage = change.Message;
@@ -55,14 +51,6 @@ public sealed class VncSessionTests
         Assert.Equal(error.Message, stateMessage);
     }
 
-    private static Task<TestHost> StartAsync(Prompts prompts) => TestHost.StartAsync(configure: services =>
-    {
-        services.AddZenmeTorProtocols();
-        services.AddSingleton(new TerminalHostOptions(userDataFolder: Path.GetTempPath(), distributionRoot: AppContext.BaseDirectory));
-        services.AddSingleton<IConnectionPrompts>(prompts);
-        services.AddSingleton<IVaultUnlockPrompt>(prompts);
-    });
-
     private static async Task<ConnectionEntry> SaveAsync(TestHost host)
     {
         var connection = new ConnectionEntry
@@ -72,28 +60,5 @@ public sealed class VncSessionTests
         };
         await host.Get<IConnectionRepository>().AddConnectionAsync(connection, default);
         return connection;
-    }
-
-    /// <summary>Answers the password prompt as App's dialog would, with the password typed.</summary>
-    private sealed class Prompts(string password) : IConnectionPrompts, IVaultUnlockPrompt
-    {
-        public List<CredentialPromptRequest> Requests { get; } = [];
-
-        public Task<CredentialPromptResult?> PromptCredentialAsync(CredentialPromptRequest request, CancellationToken cancellationToken)
-        {
-            Requests.Add(request);
-            return Task.FromResult<CredentialPromptResult?>(new CredentialPromptResult(request.Username!, password.ToCharArray()));
-        }
-
-        public Task<HostKeyDecision> ConfirmHostKeyAsync(HostKeyPromptRequest request, CancellationToken cancellationToken) =>
-            throw new NotSupportedException();
-
-        public Task<IReadOnlyList<string>?> PromptKeyboardInteractiveAsync(KeyboardInteractiveRequest request, CancellationToken cancellationToken) =>
-            throw new NotSupportedException();
-
-        public Task<HostKeyDecision> ConfirmCertificateAsync(CertificatePromptRequest request, CancellationToken cancellationToken) =>
-            throw new NotSupportedException();
-
-        public Task<bool> EnsureUnlockedAsync(CancellationToken cancellationToken) => Task.FromResult(false);
     }
 }
