@@ -8,7 +8,6 @@ namespace System.Security.Cryptography;
 public enum DataProtectionScope
 {
     CurrentUser,
-    LocalMachine,
 }
 
 /// <summary>Protect/Unprotect à la manière de DPAPI.</summary>

@@ -7,10 +7,10 @@ namespace ZenmeTor.Security.Cryptography;
 public static class MasterKeyDerivation
 {
     /// <summary>Taille de la clé dérivée, en octets.</summary>
-    public const int KeySize = 32;
+    private const int KeySize = 32;
 
     /// <summary>Taille du sel, en octets.</summary>
-    public const int SaltSize = 16;
+    private const int SaltSize = 16;
 
     /// <summary>Tire un sel aléatoire.</summary>
     public static byte[] GenerateSalt() => RandomNumberGenerator.GetBytes(SaltSize);

@@ -118,6 +118,8 @@ internal sealed class RdpSession : IConnectionSession, IFullScreenSession
     public async Task ConnectAsync(CancellationToken cancellationToken)
     {
         SetState(SessionState.Connecting, $"Connexion RDP en cours pour {Connection.Host}…");
+        // A reconnect after the user's disconnect reports later disconnects with their reason again.
+        _userDisconnect = false;
 
         using ResolvedCredential? storedCredential =
             _storedCredentials is null ? null : await _storedCredentials.TryResolveAsync(Connection, cancellationToken);

@@ -62,9 +62,6 @@ public sealed class VncSession : IConnectionSession
     /// <summary>Hauteur du bureau distant en pixels, connue une fois connecté.</summary>
     public int FramebufferHeight { get; private set; }
 
-    /// <summary>Nom du bureau annoncé par le serveur.</summary>
-    public string DesktopName { get; private set; } = string.Empty;
-
     /// <summary>
     /// Image du bureau ligne par ligne, 4 octets par pixel (bleu, vert, rouge, inutilisé) ; à lire
     /// sous <see cref="FramebufferLock"/>.
@@ -252,7 +249,8 @@ public sealed class VncSession : IConnectionSession
         int width = BinaryPrimitives.ReadUInt16BigEndian(init);
         int height = BinaryPrimitives.ReadUInt16BigEndian(init.AsSpan(2));
         int nameLength = (int)BinaryPrimitives.ReadUInt32BigEndian(init.AsSpan(20));
-        DesktopName = Encoding.UTF8.GetString(await ReadAsync(stream, nameLength, token));
+        // The desktop name that ends ServerInit is not shown.
+        await ReadAsync(stream, nameLength, token);
         lock (FramebufferLock)
         {
             FramebufferWidth = width;

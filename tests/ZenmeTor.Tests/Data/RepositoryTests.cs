@@ -1,7 +1,8 @@
-using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
 using ZenmeTor.Core.Models;
 using ZenmeTor.Core.Repositories;
 using ZenmeTor.Core.Security;
+using ZenmeTor.Data;
 using ZenmeTor.Tests.Support;
 
 namespace ZenmeTor.Tests.Data;
@@ -17,21 +18,9 @@ public sealed class RepositoryTests
     public async Task NewDatabaseFileGetsItsSchema()
     {
         await using var host = await TestHost.StartAsync();
-        await using var connection = new SqliteConnection($"Data Source={Path.Combine(host.Directory, "zenmetor.db")}");
-        await connection.OpenAsync();
-        await using var command = connection.CreateCommand();
-        command.CommandText = "SELECT name FROM sqlite_master WHERE type = 'table'";
-        var tables = new List<string>();
-        await using (var reader = await command.ExecuteReaderAsync())
-        {
-            while (await reader.ReadAsync()) tables.Add(reader.GetString(0));
-        }
-
-        Assert.Subset(tables.ToHashSet(), new HashSet<string>
-        {
-            "ApplicationSettings", "Connections", "ConnectionFolders", "ConnectionHistory", "ConnectionTags",
-            "Tags", "Credentials", "CredentialHistory", "KnownHosts", "VaultSettings",
-        });
+        await using var db = await host.Get<IDbContextFactory<ZenmeTorDbContext>>().CreateDbContextAsync();
+        Assert.Single(await db.Database.GetAppliedMigrationsAsync());
+        Assert.Empty(await db.Database.GetPendingMigrationsAsync());
     }
 
     [Fact]

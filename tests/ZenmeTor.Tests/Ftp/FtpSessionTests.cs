@@ -16,17 +16,6 @@ public sealed class FtpSessionTests
 
     private static readonly FtpSettings Settings = new() { MaxParallelTransfers = 4 };
 
-    private static async Task<ConnectionEntry> SaveAsync(TestHost host, ProtocolType protocol, int port)
-    {
-        var entry = new ConnectionEntry
-        {
-            Name = "ftp", Host = "127.0.0.1", Port = port, Protocol = protocol, Username = "zttest",
-            ProtocolSettingsJson = Settings.Serialize(),
-        };
-        await host.Get<IConnectionRepository>().AddConnectionAsync(entry, default);
-        return entry;
-    }
-
     private static IEnumerable<string> Names(FileTransferViewModel vm) => vm.RemoteItems.Select(i => i.Name);
 
     [Theory]
@@ -36,7 +25,7 @@ public sealed class FtpSessionTests
     {
         var prompts = new TestPrompts(Password);
         await using var host = await ProtocolTestHost.StartAsync(prompts);
-        var entry = await SaveAsync(host, protocol, port);
+        var entry = await host.SaveConnectionAsync(protocol, port, Settings.Serialize());
         var sessions = host.Get<ISessionManager>();
         var local = Directory.CreateTempSubdirectory("zt-ftp-").FullName;
         foreach (var name in new[] { "a.txt", "b.txt", "c.txt", Path.Combine("dossier", "d.txt") })
@@ -104,7 +93,7 @@ public sealed class FtpSessionTests
         await using var host = await ProtocolTestHost.StartAsync(new TestPrompts("mauvais-mot-de-passe"));
         var sessions = host.Get<ISessionManager>();
 
-        var error = await Assert.ThrowsAsync<ConnectionFailedException>(async () => await sessions.OpenAsync(await SaveAsync(host, ProtocolType.Ftp, 2121), default));
+        var error = await Assert.ThrowsAsync<ConnectionFailedException>(async () => await sessions.OpenAsync(await host.SaveConnectionAsync(ProtocolType.Ftp, 2121), default));
         Assert.Equal("Authentification refusée par le serveur (identifiant ou mot de passe incorrect).", error.Message);
         Assert.Equal(SessionState.Failed, Assert.Single(sessions.Sessions).State);
     }
@@ -115,7 +104,7 @@ public sealed class FtpSessionTests
         var prompts = new TestPrompts(Password) { Decision = HostKeyDecision.Reject };
         await using var host = await ProtocolTestHost.StartAsync(prompts);
 
-        var error = await Assert.ThrowsAsync<ConnectionFailedException>(async () => await host.Get<ISessionManager>().OpenAsync(await SaveAsync(host, ProtocolType.Ftps, 2990), default));
+        var error = await Assert.ThrowsAsync<ConnectionFailedException>(async () => await host.Get<ISessionManager>().OpenAsync(await host.SaveConnectionAsync(ProtocolType.Ftps, 2990), default));
         Assert.Equal("Connexion interrompue : le certificat de 127.0.0.1:2990 n'a pas été accepté.", error.Message);
         Assert.Equal(HostKeyStatus.Unknown, Assert.Single(prompts.Certificates).Status);
         Assert.Empty(await host.Get<IKnownHostsRepository>().GetAsync("127.0.0.1", 2990, default));

@@ -17,18 +17,6 @@ public sealed class SftpSessionTests
 {
     private const string Password = "zt-Test-pass1";
 
-    private static async Task<ConnectionEntry> SaveAsync(TestHost host, SftpSettings? settings = null, Guid? credentialId = null)
-    {
-        var entry = new ConnectionEntry
-        {
-            Name = "sftp", Host = "127.0.0.1", Port = 2222, Protocol = ProtocolType.Sftp,
-            Username = credentialId is null ? "zttest" : null, CredentialId = credentialId,
-            ProtocolSettingsJson = (settings ?? new SftpSettings()).Serialize(),
-        };
-        await host.Get<IConnectionRepository>().AddConnectionAsync(entry, default);
-        return entry;
-    }
-
     private static IEnumerable<string> Names(FileTransferViewModel vm) => vm.RemoteItems.Select(i => i.Name);
 
     [Fact]
@@ -36,7 +24,8 @@ public sealed class SftpSessionTests
     {
         var prompts = new TestPrompts(Password);
         await using var host = await ProtocolTestHost.StartAsync(prompts);
-        var entry = await SaveAsync(host, new SftpSettings { AuthenticationMode = SshAuthenticationMode.KeyboardInteractive });
+        var entry = await host.SaveConnectionAsync(ProtocolType.Sftp, 2222,
+            new SftpSettings { AuthenticationMode = SshAuthenticationMode.KeyboardInteractive }.Serialize());
         var local = Directory.CreateTempSubdirectory("zt-sftp-").FullName;
         File.WriteAllBytes(Path.Combine(local, "gros.bin"), RandomNumberGenerator.GetBytes(1 << 20));
         Directory.CreateDirectory(Path.Combine(local, "dossier", "sous"));
@@ -113,7 +102,7 @@ public sealed class SftpSessionTests
         await using var host = await ProtocolTestHost.StartAsync(prompts);
         var sessions = host.Get<ISessionManager>();
 
-        var error = await Assert.ThrowsAsync<ConnectionFailedException>(async () => await sessions.OpenAsync(await SaveAsync(host), default));
+        var error = await Assert.ThrowsAsync<ConnectionFailedException>(async () => await sessions.OpenAsync(await host.SaveConnectionAsync(ProtocolType.Sftp, 2222), default));
         Assert.Equal("Authentification refusée par le serveur (identifiant, mot de passe ou clé incorrects).", error.Message);
         var session = Assert.Single(sessions.Sessions);
         Assert.Equal(SessionState.Failed, session.State);
@@ -133,7 +122,7 @@ public sealed class SftpSessionTests
         await using var host = await ProtocolTestHost.StartAsync(prompts);
         await host.Get<HostKeyVerifier>().TrustAsync("127.0.0.1", 2222, "ssh-ed25519", "ancienne-empreinte", default);
 
-        var error = await Assert.ThrowsAsync<ConnectionFailedException>(async () => await host.Get<ISessionManager>().OpenAsync(await SaveAsync(host), default));
+        var error = await Assert.ThrowsAsync<ConnectionFailedException>(async () => await host.Get<ISessionManager>().OpenAsync(await host.SaveConnectionAsync(ProtocolType.Sftp, 2222), default));
         Assert.Equal("Connexion interrompue : la clé d'hôte de 127.0.0.1:2222 n'a pas été acceptée.", error.Message);
         var offered = Assert.Single(prompts.HostKeys);
         Assert.Equal(HostKeyStatus.Changed, offered.Status);
@@ -150,7 +139,7 @@ public sealed class SftpSessionTests
         var id = await vault.SaveCredentialAsync(new CredentialDraft { Name = "zttest", Username = "zttest", Secret = Encoding.UTF8.GetBytes(Password) });
         vault.Lock();
 
-        var session = await host.Get<ISessionManager>().OpenAsync(await SaveAsync(host, credentialId: id), default);
+        var session = await host.Get<ISessionManager>().OpenAsync(await host.SaveConnectionAsync(ProtocolType.Sftp, 2222, username: null, credentialId: id), default);
         Assert.Equal(SessionState.Connected, session.State);
         Assert.Empty(prompts.Credentials);
         await host.Get<ISessionManager>().CloseAsync(session.Id, default);

@@ -3,11 +3,11 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using ZenmeTor.Core.Models;
-using ZenmeTor.Core.Repositories;
 using ZenmeTor.Core.Security;
 using ZenmeTor.Core.Sessions;
 using ZenmeTor.Protocols.Ssh;
 using ZenmeTor.Tests.Support;
+using ProtocolType = ZenmeTor.Core.Models.ProtocolType;
 
 namespace ZenmeTor.Tests.Ssh;
 
@@ -23,7 +23,7 @@ public sealed class SshSessionTests
         await using var host = await ProtocolTestHost.StartAsync(prompts);
         var sessions = host.Get<ISessionManager>();
 
-        var ssh = (SshSession)await sessions.OpenAsync(await SaveAsync(host, new SshSettings()), default);
+        var ssh = (SshSession)await sessions.OpenAsync(await host.SaveConnectionAsync(ProtocolType.Ssh, 2222), default);
         Assert.Equal(SessionState.Connected, ssh.State);
         Assert.Equal("Mot de passe", Assert.Single(prompts.Credentials).SecretLabel);
         Assert.Equal(HostKeyStatus.Unknown, Assert.Single(prompts.HostKeys).Status);
@@ -48,7 +48,7 @@ public sealed class SshSessionTests
         var localPort = FreePort();
         var settings = new SshSettings { Tunnels = { new SshTunnel(localPort, "127.0.0.1", ((IPEndPoint)target.LocalEndpoint).Port) } };
         await using var host = await ProtocolTestHost.StartAsync(new TestPrompts(Password));
-        var ssh = (SshSession)await host.Get<ISessionManager>().OpenAsync(await SaveAsync(host, settings), default);
+        var ssh = (SshSession)await host.Get<ISessionManager>().OpenAsync(await host.SaveConnectionAsync(ProtocolType.Ssh, 2222, settings.Serialize()), default);
 
         using var client = new TcpClient();
         await client.ConnectAsync(IPAddress.Loopback, localPort);
@@ -76,7 +76,7 @@ public sealed class SshSessionTests
         await using var host = await ProtocolTestHost.StartAsync(prompts);
         var settings = new SshSettings { AuthenticationMode = SshAuthenticationMode.PrivateKey, PrivateKeyPath = keyPath };
 
-        var ssh = (SshSession)await host.Get<ISessionManager>().OpenAsync(await SaveAsync(host, settings), default);
+        var ssh = (SshSession)await host.Get<ISessionManager>().OpenAsync(await host.SaveConnectionAsync(ProtocolType.Ssh, 2222, settings.Serialize()), default);
         Assert.Equal("Phrase secrète de la clé", Assert.Single(prompts.Credentials).SecretLabel);
         await RunAsync(ssh, "echo key-$((6*7))", "key-42");
         await ssh.DisconnectAsync(default);
@@ -90,20 +90,9 @@ public sealed class SshSessionTests
         var sessions = host.Get<ISessionManager>();
 
         var error = await Assert.ThrowsAsync<ConnectionFailedException>(async () =>
-            await sessions.OpenAsync(await SaveAsync(host, new SshSettings()), default));
+            await sessions.OpenAsync(await host.SaveConnectionAsync(ProtocolType.Ssh, 2222), default));
         Assert.Equal("Connexion interrompue : la clé d'hôte de 127.0.0.1:2222 n'a pas été acceptée.", error.Message);
         Assert.Equal(SessionState.Failed, Assert.Single(sessions.Sessions).State);
-    }
-
-    private static async Task<ConnectionEntry> SaveAsync(TestHost host, SshSettings settings)
-    {
-        var connection = new ConnectionEntry
-        {
-            Name = "sshd de test", Host = "127.0.0.1", Port = 2222, Protocol = ZenmeTor.Core.Models.ProtocolType.Ssh,
-            Username = "zttest", ProtocolSettingsJson = settings.Serialize(),
-        };
-        await host.Get<IConnectionRepository>().AddConnectionAsync(connection, default);
-        return connection;
     }
 
     /// <summary>Types a command as the terminal does (size first, Enter as CR) and waits for the text.</summary>

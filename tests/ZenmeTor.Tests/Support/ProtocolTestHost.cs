@@ -1,4 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
+using ZenmeTor.Core.Models;
+using ZenmeTor.Core.Repositories;
 using ZenmeTor.Core.Security;
 using ZenmeTor.Protocols;
 using ZenmeTor.Protocols.Terminal;
@@ -23,6 +25,19 @@ public static class ProtocolTestHost
         services.AddSingleton<IConnectionPrompts>(prompts);
         services.AddSingleton<IVaultUnlockPrompt, TestVaultUnlockPrompt>();
     });
+
+    /// <summary>Saves a connection to a local test server; without settings, the protocol's defaults apply.</summary>
+    public static async Task<ConnectionEntry> SaveConnectionAsync(this TestHost host, ProtocolType protocol, int port,
+        string? settingsJson = null, string? username = "zttest", Guid? credentialId = null)
+    {
+        var entry = new ConnectionEntry
+        {
+            Name = protocol.ToString(), Host = "127.0.0.1", Port = port, Protocol = protocol,
+            Username = username, CredentialId = credentialId, ProtocolSettingsJson = settingsJson,
+        };
+        await host.Get<IConnectionRepository>().AddConnectionAsync(entry, default);
+        return entry;
+    }
 }
 
 /// <summary>

@@ -1,6 +1,5 @@
 using System.Drawing;
 using ZenmeTor.Core.Models;
-using ZenmeTor.Core.Repositories;
 using ZenmeTor.Core.Sessions;
 using ZenmeTor.Protocols.Vnc;
 using ZenmeTor.Tests.Support;
@@ -20,7 +19,7 @@ public sealed class VncSessionTests
         // Subscribed when the tab would be, before the connection starts.
         sessions.SessionOpened += (_, e) => ((VncSession)e.Session).FramebufferUpdated += (_, area) => firstUpdate.TrySetResult(area);
 
-        var vnc = (VncSession)await sessions.OpenAsync(await SaveAsync(host), default);
+        var vnc = (VncSession)await sessions.OpenAsync(await host.SaveConnectionAsync(ProtocolType.Vnc, 5955, username: null), default);
         Assert.Equal(SessionState.Connected, vnc.State);
         Assert.Equal("Mot de passe", Assert.Single(prompts.Credentials).SecretLabel);
         Assert.Equal((800, 600), (vnc.FramebufferWidth, vnc.FramebufferHeight));
@@ -45,20 +44,9 @@ public sealed class VncSessionTests
         sessions.SessionOpened += (_, e) => e.Session.StateChanged += (_, change) => stateMessage = change.Message;
 
         var error = await Assert.ThrowsAsync<ConnectionFailedException>(async () =>
-            await sessions.OpenAsync(await SaveAsync(host), default));
+            await sessions.OpenAsync(await host.SaveConnectionAsync(ProtocolType.Vnc, 5955, username: null), default));
         Assert.Equal("Mot de passe VNC refusé par le serveur (Authentication failure).", error.Message);
         Assert.Equal(SessionState.Failed, Assert.Single(sessions.Sessions).State);
         Assert.Equal(error.Message, stateMessage);
-    }
-
-    private static async Task<ConnectionEntry> SaveAsync(TestHost host)
-    {
-        var connection = new ConnectionEntry
-        {
-            Name = "Xvnc de test", Host = "127.0.0.1", Port = 5955, Protocol = ProtocolType.Vnc,
-            ProtocolSettingsJson = new VncSettings().Serialize(),
-        };
-        await host.Get<IConnectionRepository>().AddConnectionAsync(connection, default);
-        return connection;
     }
 }

@@ -580,6 +580,7 @@ public sealed partial class ExplorerViewModel : ObservableObject
             // where the order depends on the last-connected time.
             _catalog = await _repository.GetCatalogAsync();
             OnPropertyChanged(nameof(RecentConnections));
+            CatalogChanged?.Invoke(this, EventArgs.Empty);
             if (SelectedViewMode.Mode == ExplorerViewMode.Recent)
             {
                 Rebuild();
