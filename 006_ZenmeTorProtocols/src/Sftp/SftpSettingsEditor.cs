@@ -18,12 +18,7 @@ public sealed partial class SftpSettingsEditor : ObservableObject, IProtocolSett
         ArgumentNullException.ThrowIfNull(settings);
         _original = settings;
 
-        AuthenticationModes =
-        [
-            new AuthenticationModeOption(SshAuthenticationMode.Password, "Mot de passe (demandé à la connexion)"),
-            new AuthenticationModeOption(SshAuthenticationMode.PrivateKey, "Clé privée"),
-            new AuthenticationModeOption(SshAuthenticationMode.KeyboardInteractive, "Keyboard-interactive (OTP, MFA…)"),
-        ];
+        AuthenticationModes = SshSettingsEditor.AuthenticationModeOptions;
         SelectedAuthenticationMode = AuthenticationModes.First(m => m.Mode == settings.AuthenticationMode);
         PrivateKeyPath = settings.PrivateKeyPath ?? string.Empty;
         TimeoutText = settings.ConnectTimeoutSeconds.ToString(CultureInfo.InvariantCulture);
@@ -74,21 +69,10 @@ public sealed partial class SftpSettingsEditor : ObservableObject, IProtocolSett
         {
             AuthenticationMode = SelectedAuthenticationMode.Mode,
             PrivateKeyPath = string.IsNullOrWhiteSpace(PrivateKeyPath) ? null : PrivateKeyPath.Trim(),
-            ConnectTimeoutSeconds = ParseInt(TimeoutText, "délai de connexion", _original.ConnectTimeoutSeconds, errors),
-            MaxParallelTransfers = ParseInt(ParallelText, "transferts simultanés", _original.MaxParallelTransfers, errors),
+            ConnectTimeoutSeconds = SshSettingsEditor.ParseInt(TimeoutText, "délai de connexion", _original.ConnectTimeoutSeconds, errors),
+            MaxParallelTransfers = SshSettingsEditor.ParseInt(ParallelText, "transferts simultanés", _original.MaxParallelTransfers, errors),
             LocalDirectory = LocalDirectory.Trim(),
         };
         return (settings, errors);
-    }
-
-    private static int ParseInt(string text, string field, int fallback, List<string> errors)
-    {
-        if (int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out var value))
-        {
-            return value;
-        }
-
-        errors.Add($"Valeur numérique invalide pour : {field}.");
-        return fallback;
     }
 }

@@ -18,20 +18,23 @@ public sealed partial class SshSettingsEditor : ObservableObject, IProtocolSetti
     private readonly SshSettings _original;
     private FrameworkElement? _view;
 
+    /// <summary>Modes d'authentification proposés, partagés avec l'éditeur SFTP.</summary>
+    internal static IReadOnlyList<AuthenticationModeOption> AuthenticationModeOptions { get; } =
+    [
+        new AuthenticationModeOption(SshAuthenticationMode.Password, "Mot de passe (demandé à la connexion)"),
+        new AuthenticationModeOption(SshAuthenticationMode.PrivateKey, "Clé privée"),
+        new AuthenticationModeOption(SshAuthenticationMode.KeyboardInteractive, "Keyboard-interactive (OTP, MFA…)"),
+    ];
+
     /// <summary>Crée l'éditeur pré-rempli depuis les paramètres courants.</summary>
     public SshSettingsEditor(SshSettings settings)
     {
         ArgumentNullException.ThrowIfNull(settings);
         _original = settings;
 
-        AuthenticationModes =
-        [
-            new AuthenticationModeOption(SshAuthenticationMode.Password, "Mot de passe (demandé à la connexion)"),
-            new AuthenticationModeOption(SshAuthenticationMode.PrivateKey, "Clé privée"),
-            new AuthenticationModeOption(SshAuthenticationMode.KeyboardInteractive, "Keyboard-interactive (OTP, MFA…)"),
-        ];
-        // First throws if the saved mode has no entry in the list above, so every
-        // SshAuthenticationMode value needs a matching option here.
+        AuthenticationModes = AuthenticationModeOptions;
+        // First throws if the saved mode has no entry in AuthenticationModeOptions, so every
+        // SshAuthenticationMode value needs a matching option there.
         SelectedAuthenticationMode = AuthenticationModes.First(m => m.Mode == settings.AuthenticationMode);
         PrivateKeyPath = settings.PrivateKeyPath ?? string.Empty;
         // Invariant culture matches the invariant parsing in ParseInt, so the text shown
@@ -136,7 +139,7 @@ public sealed partial class SshSettingsEditor : ObservableObject, IProtocolSetti
         return (settings, errors);
     }
 
-    private static int ParseInt(string? text, string field, int fallback, List<string> errors)
+    internal static int ParseInt(string? text, string field, int fallback, List<string> errors)
     {
         // NumberStyles.None rejects signs, spaces, thousands separators and decimals: "30" parses,
         // while "-5", " 30" and "1,000" fail.
