@@ -87,8 +87,8 @@ internal static class EntityMapper
         e.Color = m.Color;
         e.IsFavorite = m.IsFavorite;
         e.ProtocolSettingsJson = m.ProtocolSettingsJson;
-        // CreatedUtc and ModifiedUtc are not copied and stay as set on the tracked entity.
-        e.LastConnectedUtc = m.LastConnectedUtc;
+        // CreatedUtc, ModifiedUtc and LastConnectedUtc are not copied and stay as set on the
+        // tracked entity; MarkConnectedAsync alone writes LastConnectedUtc.
     }
 
     public static ConnectionHistoryEntry ToModel(this ConnectionHistoryEntity e) =>

@@ -542,11 +542,6 @@ public sealed partial class FileTransferViewModel : ObservableObject, IDisposabl
         // All jobs are started at once. The semaphore inside RunTransferAsync is what actually
         // limits how many run in parallel.
         await Task.WhenAll(jobs.Select(RunTransferAsync));
-        var failed = jobs.Count(j => j.HasFailed);
-        StatusText = failed == 0
-            ? $"{jobs.Count(j => j.Percent >= 100)} transfert(s) terminé(s)."
-            : $"{failed} transfert(s) en échec (voir la liste).";
-
         // Rafraîchit la destination si aucun autre transfert ne tourne encore.
         if (Volatile.Read(ref _runningTransfers) == 0)
         {
@@ -560,6 +555,12 @@ public sealed partial class FileTransferViewModel : ObservableObject, IDisposabl
                 NavigateLocal(LocalPath);
             }
         }
+
+        // Le bilan s'affiche après le rafraîchissement, qui vide le statut en cas de succès.
+        var failed = jobs.Count(j => j.HasFailed);
+        StatusText = failed == 0
+            ? $"{jobs.Count(j => j.Percent >= 100)} transfert(s) terminé(s)."
+            : $"{failed} transfert(s) en échec (voir la liste).";
     }
 
     private async Task RunTransferAsync(TransferItem job)
@@ -622,15 +623,16 @@ public sealed partial class FileTransferViewModel : ObservableObject, IDisposabl
     private async Task RunRemoteAsync(Func<Task> operation, string success)
     {
         IsRemoteBusy = true;
+        string status;
         try
         {
             await operation();
-            StatusText = success;
+            status = success;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogWarning(ex, "Opération distante en échec");
-            StatusText = $"Opération impossible : {ex.Message}";
+            status = $"Opération impossible : {ex.Message}";
         }
         finally
         {
@@ -638,8 +640,10 @@ public sealed partial class FileTransferViewModel : ObservableObject, IDisposabl
         }
 
         // The remote panel is refreshed on success and on failure, so it shows whatever the server
-        // now holds after a partial operation.
+        // now holds after a partial operation. The result is shown afterwards, as the refresh
+        // clears the status line on success.
         await NavigateRemoteAsync(RemotePath);
+        StatusText = status;
     }
 
     private async Task InitializeRemoteAsync()

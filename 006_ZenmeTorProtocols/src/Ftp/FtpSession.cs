@@ -135,7 +135,14 @@ internal sealed class FtpSession : IConnectionSession, IRemoteFileSystem
                     item.Type == FtpObjectType.Directory ? -1 : item.Size,
                     item.Modified == DateTime.MinValue ? null : item.Modified))]);
 
-    public Task CreateDirectoryAsync(string path) => UseClientAsync(client => client.CreateDirectory(path));
+    public Task CreateDirectoryAsync(string path) => UseClientAsync(async client =>
+    {
+        // FluentFTP answers false, without throwing, when the server refuses the folder (550).
+        if (!await client.CreateDirectory(path))
+        {
+            throw new IOException($"{client.LastReply.Code} {client.LastReply.Message}");
+        }
+    });
 
     public Task RenameAsync(string path, string newPath) => UseClientAsync(client => client.Rename(path, newPath));
 
@@ -219,7 +226,8 @@ internal sealed class FtpSession : IConnectionSession, IRemoteFileSystem
         client.ValidateCertificate += OnValidateCertificate;
         try
         {
-            await client.Connect(cancellationToken);
+            // Off the UI thread: the certificate check blocks on a prompt that the UI thread answers.
+            await Task.Run(() => client.Connect(cancellationToken), cancellationToken);
             return client;
         }
         catch

@@ -5,6 +5,7 @@ using ZenmeTor.App.ViewModels.Transfer;
 using ZenmeTor.App.ViewModels.Vault;
 using ZenmeTor.Core.Models;
 using ZenmeTor.Core.Repositories;
+using ZenmeTor.Core.Security;
 using ZenmeTor.Tests.Support;
 
 namespace ZenmeTor.Tests.App;
@@ -57,6 +58,27 @@ public sealed class ExplorerViewModelTests
         clientsNode = Folder(explorer.Nodes, clients);
         Assert.True(clientsNode.IsExpanded);
         Assert.False(Folder(clientsNode.Children, paris).IsExpanded);
+    }
+
+    [Fact]
+    public async Task A_credential_attached_after_connecting_keeps_the_connection_in_the_recent_list()
+    {
+        await using var host = await TestHost.StartAsync(configure: AddExplorer);
+        await SeedAsync(host);
+        var explorer = host.Get<ExplorerViewModel>();
+        await explorer.LoadAsync();
+        var repository = host.Get<IConnectionRepository>();
+        var web = (await repository.GetCatalogAsync()).Connections.Single();
+
+        // Connected after the explorer read its catalogue, marked as SessionManager marks it; the
+        // typed password is then saved to the vault and attached as CredentialCaptureService does.
+        await repository.MarkConnectedAsync(web.Id, DateTime.UtcNow, default);
+        var vault = host.Get<IVaultService>();
+        await vault.CreateAsync("maître-1".ToCharArray());
+        var credentialId = await vault.SaveCredentialAsync(new CredentialDraft { Name = "web", Username = "u", Secret = [1] });
+        await explorer.AttachCredentialAsync(web.Id, credentialId);
+
+        Assert.Equal(web.Id, Assert.Single(explorer.RecentConnections).Id);
     }
 
     private static void AddExplorer(IServiceCollection services)

@@ -88,6 +88,54 @@ public sealed class FtpSessionTests
     }
 
     [Fact]
+    public Task RefusedOperationAndFinishedBatch_KeepTheirResultOnStatusLine() => BrowseAsync(async (vm, dialogs) =>
+    {
+        // A file deleted on the server since the listing: the rename is refused (550).
+        vm.SetRemoteSelection([new FileEntry { Name = "effacé.txt", FullPath = "/home/zttest/zt-effacé-depuis.txt" }]);
+        dialogs.Answers.Enqueue("renommé.txt");
+        await vm.RemoteRenameCommand.ExecuteAsync(null);
+        Assert.StartsWith("Opération impossible : ", vm.StatusText);
+
+        vm.SetLocalSelection(vm.LocalItems);
+        await vm.UploadCommand.ExecuteAsync(null);
+        Assert.Equal("1 transfert(s) terminé(s).", vm.StatusText);
+        vm.SetRemoteSelection(vm.RemoteItems.Where(i => i.Name == vm.LocalItems.Single().Name));
+        await vm.RemoteDeleteCommand.ExecuteAsync(null);
+    });
+
+    [Fact]
+    public Task FolderRefusedByServer_IsReportedWithItsReply() => BrowseAsync(async (vm, dialogs) =>
+    {
+        await vm.NavigateRemoteAsync("/");
+        dialogs.Answers.Enqueue("zt-refusé");
+        await vm.RemoteNewFolderCommand.ExecuteAsync(null);
+        Assert.StartsWith("Opération impossible : 550 ", vm.StatusText);
+        Assert.DoesNotContain("zt-refusé", Names(vm));
+    });
+
+    /// <summary>An FTP browser on zttest's home, with one local file to send, driven as FileTransferView drives it.</summary>
+    private static async Task BrowseAsync(Func<FileTransferViewModel, TransferDialogs, Task> steps)
+    {
+        await using var host = await ProtocolTestHost.StartAsync(new TestPrompts(Password));
+        var sessions = host.Get<ISessionManager>();
+        var local = Directory.CreateTempSubdirectory("zt-ftp-").FullName;
+        File.WriteAllText(Path.Combine(local, $"zt-{Guid.NewGuid():N}.txt"), "contenu");
+        await new UiThread().RunAsync(async () =>
+        {
+            var session = await sessions.OpenAsync(await host.SaveConnectionAsync(ProtocolType.Ftp, 2121), default);
+            var dialogs = new TransferDialogs();
+            var vm = new FileTransferViewModel((IRemoteFileSystem)session, session, 1, local,
+                host.Get<ILoggerFactory>().CreateLogger<FileTransferViewModel>());
+            vm.Attach(dialogs);
+            await UiThread.UntilAsync(() => vm.RemotePath == "/home/zttest");
+            await steps(vm, dialogs);
+            vm.Dispose();
+            await sessions.CloseAsync(session.Id, default);
+        });
+        Directory.Delete(local, recursive: true);
+    }
+
+    [Fact]
     public async Task WrongPassword_FailsWithClearMessage()
     {
         await using var host = await ProtocolTestHost.StartAsync(new TestPrompts("mauvais-mot-de-passe"));

@@ -67,9 +67,10 @@ public sealed partial class VaultViewModel : ObservableObject, IDisposable
 
         AutoLockOptions = AutoLockChoices.Build(localizer);
         // Initial choice of 15 minutes until LoadAsync replaces it with the vault's stored delay;
-        // OnSelectedAutoLockChanged does not save it because the vault is not configured yet or
-        // the value already matches.
+        // set under the same guard as LoadAsync so that it is never saved over the stored delay.
+        _loadingAutoLock = true;
         SelectedAutoLock = AutoLockChoices.Select(AutoLockOptions, 15);
+        _loadingAutoLock = false;
 
         _vault.StateChanged += OnVaultStateChanged;
         _hideTimer.Tick += (_, _) => HideSecrets();
