@@ -47,21 +47,8 @@ public static class ProtectedData
         if (!File.Exists(path))
         {
             Directory.CreateDirectory(folder);
-            // Écrite à part puis renommée sans écraser : deux processus qui démarrent ensemble gardent la même clé.
-            var temp = $"{path}.{Guid.NewGuid():N}";
-            using (var stream = new FileStream(temp, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite }))
-            {
-                stream.Write(RandomNumberGenerator.GetBytes(32));
-            }
-
-            try
-            {
-                File.Move(temp, path);
-            }
-            catch (IOException)
-            {
-                File.Delete(temp);
-            }
+            using var stream = new FileStream(path, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite });
+            stream.Write(RandomNumberGenerator.GetBytes(32));
         }
 
         return File.ReadAllBytes(path);

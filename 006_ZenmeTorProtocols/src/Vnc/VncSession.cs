@@ -20,9 +20,7 @@ public sealed class VncSession : IConnectionSession
     private const byte SecurityNone = 1;
     private const byte SecurityVncAuth = 2;
     private const int EncodingRaw = 0;
-    private const int EncodingCopyRect = 1;
 
-    private readonly VncSettings _settings;
     private readonly IConnectionPrompts _prompts;
     private readonly StoredCredentialResolver _storedCredentials;
     private readonly ILogger<VncSession> _logger;
@@ -40,7 +38,6 @@ public sealed class VncSession : IConnectionSession
         StoredCredentialResolver storedCredentials)
     {
         Connection = connection;
-        _settings = settings;
         _prompts = prompts;
         _storedCredentials = storedCredentials;
         _logger = loggerFactory.CreateLogger<VncSession>();
@@ -85,20 +82,7 @@ public sealed class VncSession : IConnectionSession
         var client = new System.Net.Sockets.TcpClient();
         try
         {
-            using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
-            {
-                timeout.CancelAfter(TimeSpan.FromSeconds(_settings.ConnectTimeoutSeconds));
-                try
-                {
-                    await client.ConnectAsync(Connection.Host, Connection.Port, timeout.Token);
-                }
-                catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
-                {
-                    throw new ConnectionFailedException(
-                        $"Le serveur VNC {Connection.Host}:{Connection.Port} ne répond pas.");
-                }
-            }
-
+            await client.ConnectAsync(Connection.Host, Connection.Port, cancellationToken);
             await HandshakeAsync(client.GetStream(), cancellationToken);
         }
         catch (OperationCanceledException)
@@ -244,7 +228,8 @@ public sealed class VncSession : IConnectionSession
             throw new ConnectionFailedException(string.IsNullOrWhiteSpace(reason) ? $"{refusal}." : $"{refusal} ({reason}).");
         }
 
-        await stream.WriteAsync(new[] { _settings.Shared ? (byte)1 : (byte)0 }, token);
+        // ClientInit: the desktop is shared with the other connected clients.
+        await stream.WriteAsync(new byte[] { 1 }, token);
         byte[] init = await ReadAsync(stream, 24, token);
         int width = BinaryPrimitives.ReadUInt16BigEndian(init);
         int height = BinaryPrimitives.ReadUInt16BigEndian(init.AsSpan(2));
@@ -260,8 +245,8 @@ public sealed class VncSession : IConnectionSession
 
         // SetPixelFormat: 32 bits little-endian true colour with red, green, blue shifted 16, 8, 0,
         // i.e. bytes blue, green, red, unused, as the framebuffer keeps them. Then SetEncodings:
-        // CopyRect, Raw.
-        var setup = new byte[20 + 12];
+        // Raw.
+        var setup = new byte[20 + 8];
         setup[4] = 32;
         setup[5] = 24;
         setup[7] = 1;
@@ -271,9 +256,8 @@ public sealed class VncSession : IConnectionSession
         setup[14] = 16;
         setup[15] = 8;
         setup[20] = 2;
-        BinaryPrimitives.WriteUInt16BigEndian(setup.AsSpan(22), 2);
-        BinaryPrimitives.WriteInt32BigEndian(setup.AsSpan(24), EncodingCopyRect);
-        BinaryPrimitives.WriteInt32BigEndian(setup.AsSpan(28), EncodingRaw);
+        BinaryPrimitives.WriteUInt16BigEndian(setup.AsSpan(22), 1);
+        BinaryPrimitives.WriteInt32BigEndian(setup.AsSpan(24), EncodingRaw);
         await stream.WriteAsync(setup, token);
     }
 
@@ -394,25 +378,6 @@ public sealed class VncSession : IConnectionSession
                         for (int row = 0; row < height; row++)
                         {
                             Buffer.BlockCopy(pixels, row * rowBytes, Framebuffer, ((y + row) * FramebufferWidth + x) * 4, rowBytes);
-                        }
-                    }
-
-                    break;
-                case EncodingCopyRect:
-                    byte[] source = await ReadAsync(stream, 4, token);
-                    int sourceX = BinaryPrimitives.ReadUInt16BigEndian(source);
-                    int sourceY = BinaryPrimitives.ReadUInt16BigEndian(source.AsSpan(2));
-                    lock (FramebufferLock)
-                    {
-                        // Rows are taken from the side away from the overlap, so a moved area does
-                        // not overwrite rows it has yet to copy.
-                        for (int i = 0; i < height; i++)
-                        {
-                            int row = sourceY < y ? height - 1 - i : i;
-                            Buffer.BlockCopy(
-                                Framebuffer, ((sourceY + row) * FramebufferWidth + sourceX) * 4,
-                                Framebuffer, ((y + row) * FramebufferWidth + x) * 4,
-                                rowBytes);
                         }
                     }
 

@@ -5,21 +5,14 @@ using ZenmeTor.Core.Protocols;
 
 namespace ZenmeTor.Protocols.Vnc;
 
-/// <summary>Paramètres propres à une connexion VNC, stockés en JSON avec la connexion.</summary>
+/// <summary>Paramètres propres à une connexion VNC, stockés en JSON avec la connexion ; il n'y en a aucun.</summary>
 public sealed class VncSettings : IProtocolSettings
 {
     [JsonIgnore]
     public ProtocolType Protocol => ProtocolType.Vnc;
 
-    /// <summary>Partage le bureau avec les autres clients au lieu de les déconnecter.</summary>
-    public bool Shared { get; set; } = true;
-
-    /// <summary>Délai d'établissement de la connexion TCP, en secondes.</summary>
-    public int ConnectTimeoutSeconds { get; set; } = 15;
-
     /// <inheritdoc />
-    public IReadOnlyList<string> Validate() =>
-        ConnectTimeoutSeconds > 0 ? [] : ["Le délai de connexion doit être supérieur à zéro."];
+    public IReadOnlyList<string> Validate() => [];
 
     public string Serialize() => JsonSerializer.Serialize(this);
 

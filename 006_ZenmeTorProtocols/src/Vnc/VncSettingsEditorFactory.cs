@@ -11,5 +11,5 @@ public sealed class VncSettingsEditorFactory : IProtocolSettingsEditorFactory
 
     /// <inheritdoc />
     public IProtocolSettingsEditor Create(string? settingsJson) =>
-        new VncSettingsEditor(VncSettings.Deserialize(settingsJson));
+        new VncSettingsEditor();
 }

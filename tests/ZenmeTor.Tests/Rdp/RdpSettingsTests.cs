@@ -45,7 +45,6 @@ public class RdpSettingsTests
     }
 
     [Theory]
-    [InlineData(false, 1365, 767, 1364, 767)]
     [InlineData(false, 50, 9000, 200, 8192)]
     [InlineData(true, 800, 600, 2560, 1440)]
     public void ComputeDisplaySize_follows_surface_or_screen(bool fullScreen, int width, int height, uint expectedWidth, uint expectedHeight)

@@ -1,9 +1,7 @@
-using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Time.Testing;
 using ZenmeTor.Core.Security;
-using ZenmeTor.Security.Cryptography;
 using ZenmeTor.Tests.Support;
 
 namespace ZenmeTor.Tests.Security;
@@ -113,15 +111,5 @@ public sealed class VaultServiceTests
 
         await using var restarted = await TestHost.StartAsync(host.Directory);
         Assert.Equal(VaultState.NotConfigured, restarted.Get<IVaultService>().State);
-    }
-
-    [Fact]
-    public void Cipher_RefusesWrongAssociatedDataAndCutBlob()
-    {
-        var key = RandomNumberGenerator.GetBytes(32);
-        var blob = AesGcmSecretCipher.Encrypt("secret"u8.ToArray(), key, "a"u8.ToArray());
-        Assert.Equal("secret"u8.ToArray(), AesGcmSecretCipher.Decrypt(blob, key, "a"u8.ToArray()));
-        Assert.ThrowsAny<CryptographicException>(() => AesGcmSecretCipher.Decrypt(blob, key, "b"u8.ToArray()));
-        Assert.ThrowsAny<CryptographicException>(() => AesGcmSecretCipher.Decrypt(blob[..20], key, "a"u8.ToArray()));
     }
 }

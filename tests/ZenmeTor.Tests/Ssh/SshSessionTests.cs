@@ -70,17 +70,26 @@ public sealed class SshSessionTests
             await keygen.WaitForExitAsync();
         }
 
-        Directory.CreateDirectory("/home/zttest/.ssh");
-        await File.AppendAllTextAsync("/home/zttest/.ssh/authorized_keys", await File.ReadAllTextAsync(keyPath + ".pub"));
-        var prompts = new TestPrompts("phrase-clé");
-        await using var host = await ProtocolTestHost.StartAsync(prompts);
-        var settings = new SshSettings { AuthenticationMode = SshAuthenticationMode.PrivateKey, PrivateKeyPath = keyPath };
+        // The test server's own extra key file (tests/servers/sshd/start.sh).
+        const string AuthorizedKeys = "/tmp/zt-sshd/authorized_keys";
+        var publicKey = await File.ReadAllTextAsync(keyPath + ".pub");
+        await File.AppendAllTextAsync(AuthorizedKeys, publicKey);
+        try
+        {
+            var prompts = new TestPrompts("phrase-clé");
+            await using var host = await ProtocolTestHost.StartAsync(prompts);
+            var settings = new SshSettings { AuthenticationMode = SshAuthenticationMode.PrivateKey, PrivateKeyPath = keyPath };
 
-        var ssh = (SshSession)await host.Get<ISessionManager>().OpenAsync(await host.SaveConnectionAsync(ProtocolType.Ssh, 2222, settings.Serialize()), default);
-        Assert.Equal("Phrase secrète de la clé", Assert.Single(prompts.Credentials).SecretLabel);
-        await RunAsync(ssh, "echo key-$((6*7))", "key-42");
-        await ssh.DisconnectAsync(default);
-        Directory.Delete(directory, recursive: true);
+            var ssh = (SshSession)await host.Get<ISessionManager>().OpenAsync(await host.SaveConnectionAsync(ProtocolType.Ssh, 2222, settings.Serialize()), default);
+            Assert.Equal("Phrase secrète de la clé", Assert.Single(prompts.Credentials).SecretLabel);
+            await RunAsync(ssh, "echo key-$((6*7))", "key-42");
+            await ssh.DisconnectAsync(default);
+        }
+        finally
+        {
+            await File.WriteAllTextAsync(AuthorizedKeys, (await File.ReadAllTextAsync(AuthorizedKeys)).Replace(publicKey, string.Empty));
+            Directory.Delete(directory, recursive: true);
+        }
     }
 
     [Fact]
