@@ -387,25 +387,34 @@ public sealed partial class FileTransferViewModel : ObservableObject, IDisposabl
         }
 
         var jobs = new List<TransferItem>();
-        foreach (var path in localPaths)
+        try
         {
-            if (File.Exists(path))
+            foreach (var path in localPaths)
             {
-                jobs.Add(new TransferItem(TransferDirection.Upload, path, FileTransfer.RemotePath.Combine(RemotePath, Path.GetFileName(path)), new FileInfo(path).Length));
-            }
-            else if (Directory.Exists(path))
-            {
-                // Trailing separators are trimmed first so that, for example, "C:\Data\" still
-                // yields "Data" as the remote folder name instead of an empty name.
-                var root = Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar));
-                foreach (var file in Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories))
+                if (File.Exists(path))
                 {
-                    // Relative paths are converted to '/' separators before they are joined to the
-                    // remote path. For example, "sub\a.txt" becomes "sub/a.txt".
-                    var relative = Path.GetRelativePath(path, file).Replace(Path.DirectorySeparatorChar, '/');
-                    jobs.Add(new TransferItem(TransferDirection.Upload, file, FileTransfer.RemotePath.Combine(FileTransfer.RemotePath.Combine(RemotePath, root), relative), new FileInfo(file).Length));
+                    jobs.Add(new TransferItem(TransferDirection.Upload, path, FileTransfer.RemotePath.Combine(RemotePath, Path.GetFileName(path)), new FileInfo(path).Length));
+                }
+                else if (Directory.Exists(path))
+                {
+                    // Trailing separators are trimmed first so that, for example, "C:\Data\" still
+                    // yields "Data" as the remote folder name instead of an empty name.
+                    var root = Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar));
+                    foreach (var file in Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories))
+                    {
+                        // Relative paths are converted to '/' separators before they are joined to the
+                        // remote path. For example, "sub\a.txt" becomes "sub/a.txt".
+                        var relative = Path.GetRelativePath(path, file).Replace(Path.DirectorySeparatorChar, '/');
+                        jobs.Add(new TransferItem(TransferDirection.Upload, file, FileTransfer.RemotePath.Combine(FileTransfer.RemotePath.Combine(RemotePath, root), relative), new FileInfo(file).Length));
+                    }
                 }
             }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // Unreadable subfolder or file gone during the scan: shown like the other errors.
+            StatusText = $"Dossier local inaccessible : {ex.Message}";
+            return;
         }
 
         // Avertit avant de remplacer des fichiers existants sur le serveur.

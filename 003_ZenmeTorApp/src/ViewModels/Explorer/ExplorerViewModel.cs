@@ -198,6 +198,7 @@ public sealed partial class ExplorerViewModel : ObservableObject
         OnPropertyChanged(nameof(ConnectionCount));
         OnPropertyChanged(nameof(FolderCount));
         OnPropertyChanged(nameof(RecentConnections));
+        OnPropertyChanged(nameof(FavoriteConnections));
         CatalogChanged?.Invoke(this, EventArgs.Empty);
     }
 

@@ -26,6 +26,8 @@ public sealed partial class VaultViewModel : ObservableObject, IDisposable
     /// </summary>
     private readonly DispatcherTimer _hideTimer = new() { Interval = TimeSpan.FromSeconds(30) };
     private bool _loadingAutoLock;
+    /// <summary>Numéro du dernier chargement de l'historique lancé.</summary>
+    private int _historyLoad;
 
     /// <summary>Historique des mots de passe de l'identifiant sélectionné.</summary>
     public ObservableCollection<PasswordHistoryItem> History { get; } = [];
@@ -248,6 +250,7 @@ public sealed partial class VaultViewModel : ObservableObject, IDisposable
     /// </summary>
     private async Task LoadHistoryAsync()
     {
+        var load = ++_historyLoad;
         // Cleared first so that a locked vault, a missing selection or a read error never leaves
         // the previous credential's entries visible.
         History.Clear();
@@ -261,6 +264,13 @@ public sealed partial class VaultViewModel : ObservableObject, IDisposable
             {
                 foreach (var entry in await _vault.GetPasswordHistoryAsync(credential.Summary.Id))
                 {
+                    // A newer load started meanwhile (the selection hook and a command both
+                    // reload): only that one fills the list, so no entry appears twice.
+                    if (load != _historyLoad)
+                    {
+                        break;
+                    }
+
                     History.Add(new PasswordHistoryItem(entry,
                         entry.ReplacedUtc.ToLocalTime().ToString("g", System.Globalization.CultureInfo.CurrentCulture)));
                 }
