@@ -31,11 +31,9 @@ public sealed class ConnectionFactory : IConnectionFactory
             }
         }
 
-        var protocols = new List<ProtocolType>();
         // Sorted by enum value, so the list runs Rdp, Ssh, Sftp, Vnc, Ftp, Ftps whatever the
         // registration order.
-        protocols.AddRange(_providers.Keys.Order());
-        SupportedProtocols = protocols.AsReadOnly();
+        SupportedProtocols = _providers.Keys.Order().ToList().AsReadOnly();
     }
 
     /// <inheritdoc />

@@ -44,11 +44,11 @@ public sealed class HostKeyVerifier
 
         // Host is normalized before lookup and in TrustAsync, so "Server.Example." and
         // "server.example" share one pin; port is not normalized, so each port pins separately.
-        var host0 = NormalizeHost(host);
+        var normalizedHost = NormalizeHost(host);
         // Only the first stored key whose algorithm matches exactly is compared, so a host may
         // hold separate pins per algorithm; a new algorithm for a known host reports Unknown, not
         // Changed.
-        var existing = (await _repository.GetAsync(host0, port, cancellationToken).ConfigureAwait(false))
+        var existing = (await _repository.GetAsync(normalizedHost, port, cancellationToken).ConfigureAwait(false))
             .FirstOrDefault(k => string.Equals(k.Algorithm, algorithm, StringComparison.Ordinal));
 
         if (existing is null)

@@ -10,9 +10,9 @@ public interface IVaultRepository
     Task<CredentialRecord?> GetCredentialAsync(Guid id, CancellationToken cancellationToken);
     /// <summary>
     /// The replaced password becomes a history entry, and historyLimit caps how many entries are
-    /// kept; the default of 20 matches IVaultService.PasswordHistoryLimit, so change both together.
+    /// kept; the default is IVaultService.PasswordHistoryLimit.
     /// </summary>
-    Task SaveCredentialAsync(CredentialRecord credential, CancellationToken cancellationToken, CredentialHistoryRecord? replacedPassword = null, int historyLimit = 20);
+    Task SaveCredentialAsync(CredentialRecord credential, CancellationToken cancellationToken, CredentialHistoryRecord? replacedPassword = null, int historyLimit = IVaultService.PasswordHistoryLimit);
     Task<IReadOnlyList<CredentialHistoryRecord>> GetHistoryAsync(Guid credentialId, CancellationToken cancellationToken);
     Task<CredentialHistoryRecord?> GetHistoryEntryAsync(Guid historyId, CancellationToken cancellationToken);
     Task ClearHistoryAsync(Guid credentialId, CancellationToken cancellationToken);

@@ -3,8 +3,8 @@ namespace ZenmeTor.Core.Security;
 public interface IVaultService
 {
     /// <summary>
-    /// Maximum password-history entries kept per credential; the repository's historyLimit default
-    /// repeats this value.
+    /// Maximum password-history entries kept per credential; the repository's historyLimit defaults
+    /// to it.
     /// </summary>
     public const int PasswordHistoryLimit = 20;
 
