@@ -575,9 +575,9 @@ public sealed class VaultService : IVaultService, ICredentialProvider, IDisposab
                 modified,
                 0);
 
-            // The replaced entry, if any, is saved together with the credential. The limit of 20
+            // The replaced entry, if any, is saved together with the credential. The history limit
             // is passed to the repository with it.
-            await _repository.SaveCredentialAsync(record, cancellationToken, replaced, 20);
+            await _repository.SaveCredentialAsync(record, cancellationToken, replaced, IVaultService.PasswordHistoryLimit);
             _logger.LogInformation("Identifiant {CredentialId} enregistré ({Kind}){History}", id, draft.Kind, replaced is null ? string.Empty : " ; ancien mot de passe conservé dans l'historique");
             return id;
         }
