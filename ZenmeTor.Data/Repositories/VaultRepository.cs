@@ -83,7 +83,7 @@ public sealed class VaultRepository : IVaultRepository
         CredentialRecord credential,
         CancellationToken cancellationToken,
         CredentialHistoryRecord? replacedPassword = null,
-        int historyLimit = 20)
+        int historyLimit = IVaultService.PasswordHistoryLimit)
     {
         ArgumentNullException.ThrowIfNull(credential);
         await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
@@ -126,7 +126,7 @@ public sealed class VaultRepository : IVaultRepository
         await db.SaveChangesAsync(cancellationToken);
 
         // Cap the chain in the same unit of work: keep the newest N, delete the rest.
-        var keepIds = await db.CredentialHistory.AsNoTracking()
+        var obsolete = await db.CredentialHistory.AsNoTracking()
             .Where(h => h.CredentialId == credential.Id)
             .OrderByDescending(h => h.ReplacedUtc)
             .Skip(Math.Max(0, historyLimit))
@@ -135,7 +135,6 @@ public sealed class VaultRepository : IVaultRepository
         // These are the ids beyond the newest historyLimit entries. For example, with a limit of
         // 20 and 23 rows, the 3 oldest are removed. A negative limit counts as 0 and removes the
         // whole history.
-        var obsolete = keepIds;
         if (obsolete.Count > 0)
         {
             // The delete runs as direct SQL inside the open transaction, so the trim commits or
