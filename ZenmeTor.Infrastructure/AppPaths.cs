@@ -106,12 +106,12 @@ public sealed class AppPaths
             return Resolve(new AppPaths(home));
         }
 
-        var roaming = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         // The legacy folder is renamed before Resolve runs, so location.json is read from
         // whichever folder survives the rename.
         return Resolve(MigrateDefaultFolder(
-            Path.Combine(roaming, LegacyFolderName),
-            Path.Combine(roaming, FolderName)));
+            Path.Combine(localAppData, LegacyFolderName),
+            Path.Combine(localAppData, FolderName)));
     }
 
     /// <summary>

@@ -10,19 +10,9 @@ namespace ZenmeTor.Infrastructure.Transfer;
 /// Password is a char array rather than a string so the caller can clear it after use; the record
 /// holds the caller's array, not a copy.
 /// </summary>
-public sealed record ExportOptions(bool IncludeCredentials, char[]? Password, bool IncludeSettings)
-{
-    public bool IncludeCredentials { get; init; } = IncludeCredentials;
-    public char[]? Password { get; init; } = Password;
-    public bool IncludeSettings { get; init; } = IncludeSettings;
-}
+public sealed record ExportOptions(bool IncludeCredentials, char[]? Password, bool IncludeSettings);
 
-public sealed record ExportResult(int Folders, int Connections, int Credentials)
-{
-    public int Folders { get; init; } = Folders;
-    public int Connections { get; init; } = Connections;
-    public int Credentials { get; init; } = Credentials;
-}
+public sealed record ExportResult(int Folders, int Connections, int Credentials);
 
 public sealed class ImportPackage
 {
@@ -59,22 +49,14 @@ public sealed class ImportPackage
     public bool HasSettings => File.Settings is { Count: > 0 };
 }
 
-public sealed record ImportPreview(ImportPackage Package, int Duplicates, int Invalid)
-{
-    public ImportPackage Package { get; init; } = Package;
-    public int Duplicates { get; init; } = Duplicates;
-    public int Invalid { get; init; } = Invalid;
-}
+public sealed record ImportPreview(ImportPackage Package, int Duplicates, int Invalid);
 
-public sealed record ImportOptions(bool SkipDuplicates, string? RootFolderName, bool ImportCredentials, char[]? Password, bool ImportSettings)
-{
-    public bool SkipDuplicates { get; init; } = SkipDuplicates;
-    public string? RootFolderName { get; init; } = RootFolderName;
-    public bool ImportCredentials { get; init; } = ImportCredentials;
-    public char[]? Password { get; init; } = Password;
-    public bool ImportSettings { get; init; } = ImportSettings;
-}
+public sealed record ImportOptions(bool SkipDuplicates, string? RootFolderName, bool ImportCredentials, char[]? Password, bool ImportSettings);
 
+/// <param name="Warnings">
+/// Holds the messages for items that were skipped or only partly imported, and is empty when
+/// there were none.
+/// </param>
 public sealed record ImportReport(
     int FoldersCreated,
     int ConnectionsImported,
@@ -82,20 +64,7 @@ public sealed record ImportReport(
     int InvalidSkipped,
     int CredentialsImported,
     string? Theme,
-    IReadOnlyList<string> Warnings)
-{
-    public int FoldersCreated { get; init; } = FoldersCreated;
-    public int ConnectionsImported { get; init; } = ConnectionsImported;
-    public int DuplicatesSkipped { get; init; } = DuplicatesSkipped;
-    public int InvalidSkipped { get; init; } = InvalidSkipped;
-    public int CredentialsImported { get; init; } = CredentialsImported;
-    public string? Theme { get; init; } = Theme;
-    /// <summary>
-    /// Holds the messages for items that were skipped or only partly imported, and is empty when
-    /// there were none.
-    /// </summary>
-    public IReadOnlyList<string> Warnings { get; init; } = Warnings;
-}
+    IReadOnlyList<string> Warnings);
 
 public sealed class ConfigurationTransferException : Exception
 {

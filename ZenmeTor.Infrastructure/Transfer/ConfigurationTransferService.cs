@@ -36,7 +36,7 @@ public sealed class ConfigurationTransferService(IConnectionRepository connectio
             Dictionary<string, string>? exportedSettings = options.IncludeSettings ? await ReadSettingsAsync(cancellationToken).ConfigureAwait(false) : null;
             EncryptedBlockDto? encryptedCredentials = options.IncludeCredentials ? await EncryptCredentialsAsync(options.Password, cancellationToken).ConfigureAwait(false) : null;
 
-            var file = new ExportFileDto("ZenmeTor.Export", 1, now, appVersion, folders, connectionDtos, exportedSettings, encryptedCredentials);
+            var file = new ExportFileDto(ExportFormat.FormatName, ExportFormat.CurrentVersion, now, appVersion, folders, connectionDtos, exportedSettings, encryptedCredentials);
             await JsonSerializer.SerializeAsync(output, file, ExportFormat.Json, cancellationToken).ConfigureAwait(false);
             logger.LogInformation("Configuration exportée : {Folders} dossiers, {Connections} connexions, {Credentials} identifiants",
                 file.Folders.Count, file.Connections.Count, file.Credentials?.Count ?? 0);
@@ -56,7 +56,7 @@ public sealed class ConfigurationTransferService(IConnectionRepository connectio
         ArgumentNullException.ThrowIfNull(input);
         // The size check is skipped for non-seekable streams. The limit is 50 × 1024 × 1024 =
         // 52,428,800 bytes.
-        if (input.CanSeek && input.Length > 50L * 1024 * 1024)
+        if (input.CanSeek && input.Length > ExportFormat.MaxFileSize)
         {
             throw new ConfigurationTransferException("Le fichier est trop volumineux pour être un export zenmeTor.");
         }
@@ -72,14 +72,14 @@ public sealed class ConfigurationTransferService(IConnectionRepository connectio
         }
 
         // Both format names are accepted, so files with either marker load.
-        if (file is null || file.Format is not ("ZenmeTor.Export" or "NexusRemote.Export"))
+        if (file is null || file.Format is not (ExportFormat.FormatName or ExportFormat.LegacyFormatName))
         {
             throw new ConfigurationTransferException("Le fichier n'est pas un export zenmeTor.");
         }
 
         // Older or equal versions are read. Anything newer is refused rather than partially
         // understood.
-        if (file.Version > 1)
+        if (file.Version > ExportFormat.CurrentVersion)
         {
             throw new ConfigurationTransferException("Cet export provient d'une version plus récente d'zenmeTor.");
         }
@@ -255,15 +255,15 @@ public sealed class ConfigurationTransferService(IConnectionRepository connectio
             {
                 // Only the three known theme names are written. Any other value is ignored without
                 // a warning.
-                if (exportedSettings.TryGetValue("ui.theme", out string? exportedTheme) && exportedTheme is "System" or "Light" or "Dark")
+                if (exportedSettings.TryGetValue(ExportFormat.ThemeSetting, out string? exportedTheme) && exportedTheme is "System" or "Light" or "Dark")
                 {
-                    await settings.SetAsync("ui.theme", exportedTheme, cancellationToken).ConfigureAwait(false);
+                    await settings.SetAsync(SettingKeys.Theme, exportedTheme, cancellationToken).ConfigureAwait(false);
                     theme = exportedTheme;
                 }
 
                 // The auto-lock value is applied only when a vault exists. A value that does not
                 // parse as an int is skipped.
-                if (exportedSettings.TryGetValue("vault.autoLockMinutes", out string? autoLock) && int.TryParse(autoLock, out int minutes) && vault.State != VaultState.NotConfigured)
+                if (exportedSettings.TryGetValue(ExportFormat.AutoLockSetting, out string? autoLock) && int.TryParse(autoLock, out int minutes) && vault.State != VaultState.NotConfigured)
                 {
                     await vault.SetAutoLockMinutesAsync(minutes, cancellationToken).ConfigureAwait(false);
                 }
@@ -358,16 +358,16 @@ public sealed class ConfigurationTransferService(IConnectionRepository connectio
     private async Task<Dictionary<string, string>> ReadSettingsAsync(CancellationToken cancellationToken)
     {
         var result = new Dictionary<string, string>();
-        string? theme = await settings.GetAsync("ui.theme", cancellationToken).ConfigureAwait(false);
+        string? theme = await settings.GetAsync(SettingKeys.Theme, cancellationToken).ConfigureAwait(false);
         if (theme is not null)
         {
-            result["ui.theme"] = theme;
+            result[ExportFormat.ThemeSetting] = theme;
         }
 
         if (vault.State != VaultState.NotConfigured)
         {
             // Invariant formatting keeps the number free of culture-specific characters.
-            result["vault.autoLockMinutes"] = vault.AutoLockMinutes.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            result[ExportFormat.AutoLockSetting] = vault.AutoLockMinutes.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
         return result;
@@ -424,7 +424,7 @@ public sealed class ConfigurationTransferService(IConnectionRepository connectio
             // under different associated data fails decryption.
             byte[] blob = AesGcmSecretCipher.Encrypt(json, key, ExportFormat.CredentialsAssociatedData);
             return new EncryptedBlockDto(
-                "PBKDF2-HMAC-SHA256", KdfIterations, Convert.ToBase64String(salt), Convert.ToBase64String(blob), payload.Count);
+                ExportFormat.Kdf, KdfIterations, Convert.ToBase64String(salt), Convert.ToBase64String(blob), payload.Count);
         }
         finally
         {
@@ -442,7 +442,7 @@ public sealed class ConfigurationTransferService(IConnectionRepository connectio
 
         // Both bounds apply to a value read from the file. The lower one refuses weak derivation
         // settings. The upper one caps how long a crafted file can make the key derivation run.
-        if (block.Kdf != "PBKDF2-HMAC-SHA256" || block.Iterations < 100_000 || block.Iterations > 10_000_000)
+        if (block.Kdf != ExportFormat.Kdf || block.Iterations < 100_000 || block.Iterations > 10_000_000)
         {
             throw new ConfigurationTransferException("Paramètres de chiffrement de l'export non pris en charge.");
         }

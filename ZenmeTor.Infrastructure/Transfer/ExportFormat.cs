@@ -13,10 +13,7 @@ internal static class ExportFormat
     /// <summary>Magic value at the top of every exported file.</summary>
     public const string FormatName = "ZenmeTor.Export";
 
-    /// <summary>
-    /// Second accepted magic value for the file header. It only gets a name here; no check against
-    /// it is shown in this class.
-    /// </summary>
+    /// <summary>Older magic value for the file header, still accepted when reading.</summary>
     public const string LegacyFormatName = "NexusRemote.Export";
 
     /// <summary>Bumped only when the shape of the JSON envelope changes.</summary>
