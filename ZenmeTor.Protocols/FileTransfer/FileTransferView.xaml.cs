@@ -42,10 +42,8 @@ public partial class FileTransferView : UserControl, IFileTransferInteraction, I
     public bool Confirm(string title, string message)
     {
         // No is the default answer, so pressing Enter does not confirm a destructive action.
-        var result = MessageBox.Show(Window.GetWindow(this), message, title, MessageBoxButton.YesNo,
-            MessageBoxImage.Question, MessageBoxResult.No);
-
-        return result == MessageBoxResult.Yes;
+        return MessageBox.Show(Window.GetWindow(this), message, title, MessageBoxButton.YesNo,
+            MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes;
     }
 
     public string? PromptText(string title, string label, string initialValue)

@@ -171,7 +171,7 @@ internal sealed class RdpSession : IConnectionSession, IFullScreenSession
 
         // Connect only starts the connection. Success is known from the LoginComplete event, which
         // completes _connectCompletion.
-        OnUi(host, () => ((dynamic)host.Client).Connect());
+        OnUi(host, () => host.Client.Connect());
 
         try
         {
@@ -454,11 +454,11 @@ internal sealed class RdpSession : IConnectionSession, IFullScreenSession
 
         // Converts device DPI to a percent scale factor: 96 gives 100, 144 gives 150, 192 gives
         // 200. It is held between 100 and 500.
-        uint dpi = (uint)Math.Clamp(host.DeviceDpi * 100 / 96, 100, 500);
+        uint scaleFactor = (uint)Math.Clamp(host.DeviceDpi * 100 / 96, 100, 500);
         try
         {
             dynamic client = host.Client;
-            client.UpdateSessionDisplaySettings(width, height, width, height, 0u, dpi, 100u);
+            client.UpdateSessionDisplaySettings(width, height, width, height, 0u, scaleFactor, 100u);
             _logger.LogDebug(
                 "Résolution distante {Width}×{Height} (plein écran : {FullScreen})",
                 width, height, _isFullScreen);

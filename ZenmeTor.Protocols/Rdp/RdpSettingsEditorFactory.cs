@@ -15,9 +15,6 @@ public sealed class RdpSettingsEditorFactory : IProtocolSettingsEditorFactory
     /// Deserialization is delegated entirely to RdpSettings.Deserialize, so empty or malformed JSON
     /// follows that method's rules.
     /// </summary>
-    public IProtocolSettingsEditor Create(string? settingsJson)
-    {
-        RdpSettings settings = RdpSettings.Deserialize(settingsJson);
-        return new RdpSettingsEditor(settings);
-    }
+    public IProtocolSettingsEditor Create(string? settingsJson) =>
+        new RdpSettingsEditor(RdpSettings.Deserialize(settingsJson));
 }
