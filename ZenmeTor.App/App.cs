@@ -139,7 +139,7 @@ public partial class App : Application
             // default position.
             try
             {
-                var stored = await _services.GetRequiredService<IApplicationSettingsRepository>().GetAsync("ui.window");
+                var stored = await _services.GetRequiredService<IApplicationSettingsRepository>().GetAsync(SettingKeys.WindowPlacement);
                 window.ApplyPlacement(WindowPlacement.Parse(stored));
             }
             catch (Exception ex)

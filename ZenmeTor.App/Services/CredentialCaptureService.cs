@@ -76,13 +76,13 @@ public sealed class CredentialCaptureService : IDisposable
     private void OnPasswordCaptured(object? sender, PasswordCapturedEventArgs e)
     {
         // Une seule saisie par connexion à tout instant : une nouvelle écrase et efface l'ancienne.
-        var secret = new Pending(e.Username, e.Secret, _time.GetUtcNow());
+        var capture = new Pending(e.Username, e.Secret, _time.GetUtcNow());
         // When a capture replaces one for the same connection, the older secret is cleared before
         // it is dropped.
-        _pending.AddOrUpdate(e.ConnectionId, secret, (_, previous) =>
+        _pending.AddOrUpdate(e.ConnectionId, capture, (_, previous) =>
         {
             Array.Clear(previous.Secret);
-            return secret;
+            return capture;
         });
     }
 

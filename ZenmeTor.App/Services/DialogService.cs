@@ -28,8 +28,7 @@ public sealed class DialogService(ILocalizer localizer, IVaultService vault,
     public bool Confirm(string title, string message)
     {
         // No is the default answer, so just pressing Enter never confirms.
-        var result = Show(message, title, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
-        return result == MessageBoxResult.Yes;
+        return Show(message, title, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes;
     }
 
     public void ShowError(string title, string message)

@@ -192,9 +192,9 @@ public sealed class ThemeService : IThemeService
         var dark = app.TryFindResource("TextFillColorPrimaryBrush") is SolidColorBrush text
             && Luminance(text.Color) > 0.5;
         // Falls back to the Ocean colour when the theme provides no accent brush.
-        var effectiveAccent = app.TryFindResource("AccentFillColorDefaultBrush") is SolidColorBrush palette
-            ? palette.Color
-            : Color.FromRgb(0, 103, 192);
+        var effectiveAccent = app.TryFindResource("AccentFillColorDefaultBrush") is SolidColorBrush accentBrush
+            ? accentBrush.Color
+            : PaletteColors[AccentPalette.Ocean];
 
         var baseColor = PaletteColors.TryGetValue(Palette, out var color) ? color : (Color?)null;
         _paletteDictionary = BuildPaletteDictionary(baseColor, dark, effectiveAccent);

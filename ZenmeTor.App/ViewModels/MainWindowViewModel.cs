@@ -407,7 +407,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         _settingsTab?.SyncTheme(theme);
         try
         {
-            await _settings.SetAsync("ui.theme", theme.ToString());
+            await _settings.SetAsync(SettingKeys.Theme, theme.ToString());
         }
         catch (Exception exception)
         {
@@ -422,7 +422,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         ArgumentNullException.ThrowIfNull(placement);
         try
         {
-            await _settings.SetAsync("ui.window", placement.Serialize());
+            await _settings.SetAsync(SettingKeys.WindowPlacement, placement.Serialize());
         }
         catch (Exception exception)
         {
@@ -435,7 +435,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         _theme.ApplyPalette(palette);
         try
         {
-            await _settings.SetAsync("ui.palette", palette.ToString());
+            await _settings.SetAsync(SettingKeys.Palette, palette.ToString());
         }
         catch (Exception exception)
         {
@@ -458,7 +458,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     {
         try
         {
-            var stored = await _settings.GetAsync("ui.theme");
+            var stored = await _settings.GetAsync(SettingKeys.Theme);
             // Missing or unparsable values keep the current theme; a theme already in use is not
             // applied again.
             if (Enum.TryParse<AppTheme>(stored, out var theme) && theme != _theme.Current)
@@ -466,7 +466,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 _theme.Apply(theme);
             }
 
-            var storedPalette = await _settings.GetAsync("ui.palette");
+            var storedPalette = await _settings.GetAsync(SettingKeys.Palette);
             // IsDefined rejects numeric strings that parse into values outside the enum.
             if (Enum.TryParse<AccentPalette>(storedPalette, out var palette)
                 && Enum.IsDefined(palette)

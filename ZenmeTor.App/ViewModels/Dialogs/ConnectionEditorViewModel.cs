@@ -51,14 +51,12 @@ public sealed partial class ConnectionEditorViewModel : ObservableObject
         Title = localizer[original is null ? "Editor.TitleNew" : "Editor.TitleEdit"];
 
         Folders = folders;
-        var protocols = new List<ProtocolOption>();
         // Every protocol is listed, with unavailable ones marked by a localized label and a false
         // flag, so an existing entry's protocol is always present for First below.
-        protocols.AddRange(ProtocolDefaults.All.Select(p => new ProtocolOption(p,
+        Protocols = [.. ProtocolDefaults.All.Select(p => new ProtocolOption(p,
             availableProtocols.Contains(p) ? ProtocolDefaults.GetShortName(p)
                                            : localizer.Format("Editor.ProtocolNotYetAvailable", ProtocolDefaults.GetShortName(p)),
-            availableProtocols.Contains(p))));
-        Protocols = [.. protocols];
+            availableProtocols.Contains(p)))];
         Colors =
         [
             new ColorOption(null, localizer["Color.None"]),
@@ -71,24 +69,23 @@ public sealed partial class ConnectionEditorViewModel : ObservableObject
             new ColorOption("#7A7574", localizer["Color.Gray"])
         ];
 
-        var source = original;
         // This first assignment fires OnSelectedProtocolChanged with a null old value, which does
         // nothing; the editor is built at the end of the constructor instead.
-        SelectedProtocol = Protocols.First(p => p.Protocol == (source?.Protocol ?? ProtocolType.Rdp));
-        Name = source?.Name ?? string.Empty;
-        Host = source?.Host ?? string.Empty;
-        var port = source?.Port ?? ProtocolDefaults.GetDefaultPort(SelectedProtocol.Protocol);
+        SelectedProtocol = Protocols.First(p => p.Protocol == (original?.Protocol ?? ProtocolType.Rdp));
+        Name = original?.Name ?? string.Empty;
+        Host = original?.Host ?? string.Empty;
+        var port = original?.Port ?? ProtocolDefaults.GetDefaultPort(SelectedProtocol.Protocol);
         PortText = port.ToString(CultureInfo.InvariantCulture);
-        Username = source?.Username ?? string.Empty;
-        Description = source?.Description ?? string.Empty;
-        TagsText = source is null ? string.Empty : TagParser.Format(source.Tags);
-        IsFavorite = source?.IsFavorite ?? false;
+        Username = original?.Username ?? string.Empty;
+        Description = original?.Description ?? string.Empty;
+        TagsText = original is null ? string.Empty : TagParser.Format(original.Tags);
+        IsFavorite = original?.IsFavorite ?? false;
         // Folders[0] is the fallback when neither the entry's folder nor defaultFolderId matches,
         // so folders must hold at least one option or this throws.
-        SelectedFolder = Folders.FirstOrDefault(f => f.Id == (source?.FolderId ?? defaultFolderId)) ?? Folders[0];
+        SelectedFolder = Folders.FirstOrDefault(f => f.Id == (original?.FolderId ?? defaultFolderId)) ?? Folders[0];
         // Hex is compared case-insensitively, so "#0078d4" still selects Blue; an unknown colour
         // falls back to None.
-        SelectedColor = Colors.FirstOrDefault(c => string.Equals(c.Hex, source?.Color, StringComparison.OrdinalIgnoreCase)) ?? Colors[0];
+        SelectedColor = Colors.FirstOrDefault(c => string.Equals(c.Hex, original?.Color, StringComparison.OrdinalIgnoreCase)) ?? Colors[0];
         ValidationMessage = string.Empty;
         UpdateSettingsEditor();
     }

@@ -303,11 +303,9 @@ public sealed partial class ExplorerViewModel : ObservableObject
     {
         IReadOnlyList<FolderOption> folders = GetFolderOptions();
         Guid? currentFolder = CurrentFolderId();
-        IReadOnlyCollection<ProtocolType> protocols = _factory.SupportedProtocols;
-        IReadOnlyDictionary<ProtocolType, IProtocolSettingsEditorFactory> editors = _settingsEditors;
         IReadOnlyList<CredentialSummary> credentials = await LoadCredentialsAsync().ConfigureAwait(true);
         ConnectionEditorViewModel editor = new(
-            null, folders, currentFolder, protocols, editors, credentials, _localizer);
+            null, folders, currentFolder, _factory.SupportedProtocols, _settingsEditors, credentials, _localizer);
         if (!await _editorHost.EditAsync(editor, null, _localizer["Editor.TitleNew"]).ConfigureAwait(true) ||
             editor.Result is not { } entry)
         {
@@ -363,11 +361,9 @@ public sealed partial class ExplorerViewModel : ObservableObject
             case ConnectionNodeViewModel { Connection: var connection } node:
                 IReadOnlyList<FolderOption> folders = GetFolderOptions();
                 Guid? currentFolder = node.Connection.FolderId;
-                IReadOnlyCollection<ProtocolType> protocols = _factory.SupportedProtocols;
-                IReadOnlyDictionary<ProtocolType, IProtocolSettingsEditorFactory> editors = _settingsEditors;
                 IReadOnlyList<CredentialSummary> credentials = await LoadCredentialsAsync().ConfigureAwait(true);
                 ConnectionEditorViewModel editor = new(
-                    connection, folders, currentFolder, protocols, editors, credentials, _localizer);
+                    connection, folders, currentFolder, _factory.SupportedProtocols, _settingsEditors, credentials, _localizer);
                 if (await _editorHost.EditAsync(editor, node.Id, _localizer.Format("Editor.TabEdit", node.Name)).ConfigureAwait(true) &&
                     editor.Result is { } entry)
                 {
@@ -775,7 +771,7 @@ public sealed partial class ExplorerViewModel : ObservableObject
                 node.Children.Add(CreateConnectionNode(connection));
             }
 
-            if (filtering && node.Children.Count == 0 && !ConnectionSearchMatchesFolder(folder))
+            if (filtering && node.Children.Count == 0 && !FolderNameMatchesSearch(folder))
             {
                 // Pas de descendant visible : le dossier est filtré et non seulement replié.
                 return null;
@@ -806,7 +802,7 @@ public sealed partial class ExplorerViewModel : ObservableObject
     /// Vrai si, sans filtre de protocole, le nom du dossier correspond à la recherche : le
     /// dossier est alors conservé même sans descendant visible.
     /// </summary>
-    private bool ConnectionSearchMatchesFolder(ConnectionFolder folder) =>
+    private bool FolderNameMatchesSearch(ConnectionFolder folder) =>
         SelectedProtocolFilter.Protocol is null &&
         !string.IsNullOrWhiteSpace(SearchText) &&
         folder.Name.Contains(SearchText.Trim(), StringComparison.CurrentCultureIgnoreCase);

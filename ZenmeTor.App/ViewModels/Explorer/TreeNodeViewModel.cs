@@ -78,7 +78,7 @@ public sealed class FolderNodeViewModel : TreeNodeViewModel
     /// Glyph depends on IsExpanded, so OnExpandedChanged raises a change for Glyph whenever
     /// expansion flips.
     /// </summary>
-    public override string Glyph => IsExpanded ? "\uE838" : "\uE8B7";
+    public override string Glyph => IsExpanded ? Glyphs.FolderOpen : Glyphs.Folder;
 
     protected override void OnExpandedChanged(bool value)
     {

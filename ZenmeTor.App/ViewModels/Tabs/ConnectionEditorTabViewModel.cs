@@ -1,3 +1,4 @@
+using ZenmeTor.App.Resources;
 using ZenmeTor.App.ViewModels.Dialogs;
 
 namespace ZenmeTor.App.ViewModels.Tabs;
@@ -21,7 +22,7 @@ public sealed class ConnectionEditorTabViewModel : TabViewModelBase
         ConnectionId = connectionId;
         Title = title;
         ToolTip = title;
-        Glyph = connectionId is null ? "\uE710" : "\uE70F";
+        Glyph = connectionId is null ? Glyphs.Add : Glyphs.Edit;
         IconKey = connectionId is null ? "Icon.NewConnection" : "Icon.Edit";
         editor.CloseRequested += OnCloseRequested;
     }

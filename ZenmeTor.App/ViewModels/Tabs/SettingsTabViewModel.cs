@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
+using ZenmeTor.App.Resources;
 using ZenmeTor.App.Services;
 using ZenmeTor.App.ViewModels.Vault;
 using ZenmeTor.Core.Security;
@@ -75,7 +76,7 @@ public sealed partial class SettingsTabViewModel : TabViewModelBase
         _logger = logger;
 
         Title = localizer["Settings.Title"];
-        Glyph = "\uE713";
+        Glyph = Glyphs.Settings;
         IconKey = "Icon.Settings";
         DataDirectory = paths.DataDirectory;
         LogsDirectory = paths.LogsDirectory;
@@ -90,10 +91,8 @@ public sealed partial class SettingsTabViewModel : TabViewModelBase
             new ThemeOption(AppTheme.Dark, localizer["Menu.Theme.Dark"].Replace("_", string.Empty, StringComparison.Ordinal))
         ];
         // Une entrée par valeur de l'énumération AccentPalette, dans son ordre.
-        var palettes = new List<PaletteOption>();
-        palettes.AddRange(Enum.GetValues<AccentPalette>().Select(
-            p => new PaletteOption(p, localizer[$"Settings.Palette.{p}"], SwatchFor(p))));
-        Palettes = palettes;
+        Palettes = [.. Enum.GetValues<AccentPalette>().Select(
+            p => new PaletteOption(p, localizer[$"Settings.Palette.{p}"], SwatchFor(p)))];
 
         // _loading suppresses the OnSelected*Changed handlers while the initial selections are
         // set, so opening the panel never re-applies the theme or palette or rewrites the

@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
+using ZenmeTor.App.Resources;
 using ZenmeTor.App.Services;
 using ZenmeTor.App.ViewModels.Explorer;
 using ZenmeTor.Core.Models;
@@ -80,7 +81,7 @@ public sealed partial class WelcomeTabViewModel : TabViewModelBase
         _clock = clock ?? TimeProvider.System;
 
         Title = localizer["Welcome.TabTitle"];
-        Glyph = "\uE80F"; // Ev
+        Glyph = Glyphs.Home;
         IconKey = "Icon.Home";
 
         // Protokol şeridi değişmez; katalog değiştiğinde sadece son bağlantılar /
@@ -135,12 +136,10 @@ public sealed partial class WelcomeTabViewModel : TabViewModelBase
     {
         get
         {
-            var items = Explorer.FavoriteConnections
+            return new ReadOnlyCollection<ConnectionCardItem>(Explorer.FavoriteConnections
                 .Take(FavoritesShown)
                 .Select(CreateItem)
-                .ToList();
-
-            return new ReadOnlyCollection<ConnectionCardItem>(items);
+                .ToList());
         }
     }
 

@@ -56,7 +56,7 @@ public sealed partial class ExportViewModel : ObservableObject
     /// Rappel de la stratégie appliquée au mot de passe de protection.
     /// </summary>
     public string PolicyText
-        => _localizer.Format("Export.PasswordPolicy", 7);
+        => _localizer.Format("Export.PasswordPolicy", MasterPasswordPolicy.MinimumLength);
 
     [ObservableProperty]
     public partial bool IncludeCredentials { get; set; }
@@ -93,7 +93,7 @@ public sealed partial class ExportViewModel : ObservableObject
 
         // The length is checked before the match, so a short password reports the policy text even
         // if the confirmation differs.
-        if (password.Length < 7)
+        if (password.Length < MasterPasswordPolicy.MinimumLength)
         {
             ErrorMessage = PolicyText;
             return false;

@@ -14,10 +14,7 @@ public static class AutoLockChoices
         // Fails fast here instead of letting a null localizer surface later inside the label
         // lambda.
         ArgumentNullException.ThrowIfNull(localizer);
-        List<AutoLockOption> options = [];
-        options.AddRange(Minutes.Select(m => new AutoLockOption(m, Label(m, localizer))));
-        // Copies the list into a fresh collection, so callers never hold the working list.
-        return [.. options];
+        return [.. Minutes.Select(m => new AutoLockOption(m, Label(m, localizer)))];
     }
 
     /// <summary>La opción cuyo valor coincide; si no la hay, la más cercana de las que bloquean o, en último caso, la primera.</summary>

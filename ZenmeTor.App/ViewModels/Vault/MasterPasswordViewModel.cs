@@ -73,7 +73,7 @@ public sealed partial class MasterPasswordViewModel : ObservableObject
         ? "Vault.NewPassword" : "Vault.MasterPassword"];
 
     /// <summary>Texto con la política, con el mínimo interpolado.</summary>
-    public string PolicyText => _localizer.Format("Vault.Policy", 7);
+    public string PolicyText => _localizer.Format("Vault.Policy", MasterPasswordPolicy.MinimumLength);
 
     /// <summary>Mensaje de error; vacío si no hay.</summary>
     [ObservableProperty]

@@ -87,20 +87,20 @@ public partial class CredentialPromptWindow : Window
     /// </remarks>
     private static char[] ToChars(System.Security.SecureString secure)
     {
-        var bstr = System.Runtime.InteropServices.Marshal.SecureStringToGlobalAllocUnicode(secure);
+        var native = System.Runtime.InteropServices.Marshal.SecureStringToGlobalAllocUnicode(secure);
         try
         {
             // SecureString.Length counts UTF-16 code units, matching the unicode buffer copied
             // below.
             var chars = new char[secure.Length];
-            System.Runtime.InteropServices.Marshal.Copy(bstr, chars, 0, chars.Length);
+            System.Runtime.InteropServices.Marshal.Copy(native, chars, 0, chars.Length);
             return chars;
         }
         finally
         {
             // Runs even if the copy throws; the unmanaged buffer is zeroed before release and the
             // SecureString is disposed, so it cannot be read again.
-            System.Runtime.InteropServices.Marshal.ZeroFreeGlobalAllocUnicode(bstr);
+            System.Runtime.InteropServices.Marshal.ZeroFreeGlobalAllocUnicode(native);
             secure.Dispose();
         }
     }
