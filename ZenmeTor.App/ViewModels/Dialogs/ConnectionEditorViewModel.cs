@@ -11,16 +11,16 @@ using ZenmeTor.Protocols.Views;
 
 namespace ZenmeTor.App.ViewModels.Dialogs;
 
-/// <summary>新規作成/編集ダイアログの ViewModel。</summary>
+/// <summary>View model of the new/edit connection dialog.</summary>
 public sealed partial class ConnectionEditorViewModel : ObservableObject
 {
     private readonly ConnectionEntry? _original;
     private readonly ILocalizer _localizer;
     private readonly IReadOnlyDictionary<ProtocolType, IProtocolSettingsEditorFactory> _settingsEditors;
 
-    /// <param name="original">編集対象。null なら新規作成。</param>
-    /// <param name="availableProtocols">実装済みプロトコル一覧。</param>
-    /// <param name="settingsEditors">プロトコルごとの固有設定エディター ファクトリ。</param>
+    /// <param name="original">The entry being edited; null for a new one.</param>
+    /// <param name="availableProtocols">The protocols that are implemented.</param>
+    /// <param name="settingsEditors">The factory of each protocol's own settings editor.</param>
     public ConnectionEditorViewModel(ConnectionEntry? original,
         IReadOnlyList<FolderOption> folders,
         Guid? defaultFolderId,
@@ -117,7 +117,7 @@ public sealed partial class ConnectionEditorViewModel : ObservableObject
             : null;
     }
 
-    /// <summary>true なら保存して閉じる、false ならキャンセルして閉じる。</summary>
+    /// <summary>true closes after saving, false closes after cancelling.</summary>
     public event EventHandler<bool>? CloseRequested;
 
     public string Title { get; }
@@ -166,7 +166,7 @@ public sealed partial class ConnectionEditorViewModel : ObservableObject
     [ObservableProperty]
     public partial string ValidationMessage { get; set; }
 
-    /// <summary>保存時に設定された結果（呼び出し元が取り出す）。</summary>
+    /// <summary>The result set on save (the caller takes it).</summary>
     public ConnectionEntry? Result { get; private set; }
 
     [RelayCommand]

@@ -5,7 +5,7 @@ using ZenmeTor.Core.Models;
 namespace ZenmeTor.App.ViewModels.Tabs;
 
 /// <summary>
-/// Uygulamada açılan tüm sekmelerin ortak tabanı.
+/// Common base of every tab opened in the application.
 /// </summary>
 public abstract partial class TabViewModelBase : ObservableObject, IDisposable
 {
@@ -19,38 +19,38 @@ public abstract partial class TabViewModelBase : ObservableObject, IDisposable
         Glyph = string.Empty;
     }
 
-    /// <summary>Sekme başlığı.</summary>
+    /// <summary>Tab title.</summary>
     [ObservableProperty]
     public partial string Title { get; protected set; }
 
     /// <summary>
-    /// Sekme başlığının üzerine geldiğinde görünen kısa bilgi.
+    /// Short hint shown when the pointer rests on the tab title.
     /// </summary>
     [ObservableProperty]
     public partial string ToolTip { get; protected set; }
 
-    /// <summary>Sekme çubuğunda gösterilen simge karakteri.</summary>
+    /// <summary>Icon character shown in the tab strip.</summary>
     [ObservableProperty]
     public partial string Glyph { get; protected set; }
 
-    /// <summary>Bu sekme şu an aktif mi?</summary>
+    /// <summary>Whether this tab is the active one.</summary>
     [ObservableProperty]
     public partial bool IsSelected { get; set; }
 
     /// <summary>
-    /// Sekme çubuğundaki vurgu renginin tonu.
+    /// Shade of the accent colour in the tab strip.
     /// </summary>
     [ObservableProperty]
     public partial string AccentColor { get; protected set; }
 
     /// <summary>
-    /// Sekme çubuğunda gösterilecek ikonun anahtarı (örn. "Icon.Home").
+    /// Key of the icon to show in the tab strip (e.g. "Icon.Home").
     /// </summary>
     public string? IconKey { get; protected set; }
 
     /// <summary>
-    /// Sekmenin taşıdığı protokol (ör. <see cref="ProtocolType.Ssh"/>).
-    /// Ana sekmeler (hoşgeldin) protokol taşımadığından <c>null</c> kalır.
+    /// Protocol the tab carries (e.g. <see cref="ProtocolType.Ssh"/>).
+    /// Stays <c>null</c> for the main tabs (welcome), which carry no protocol.
     /// </summary>
     public ProtocolType? Protocol { get; protected set; }
 

@@ -15,7 +15,7 @@ using ZenmeTor.Core.Protocols;
 namespace ZenmeTor.App.ViewModels.Tabs;
 
 /// <summary>
-/// Bir protokol karesinin gösterimi — adı, açıklaması ve destek durumu.
+/// What a protocol tile shows: its name, description and support status.
 /// </summary>
 public sealed record ProtocolStatus(
     ProtocolType Protocol,
@@ -25,9 +25,9 @@ public sealed record ProtocolStatus(
     string StatusText);
 
 /// <summary>
-/// Karşılama "son kullanılanlar" sırasının bir kartı. Karşılama katmanının kendi
-/// sunum değerlerini taşır: adres, göreli zaman (<see cref="TimeProvider"/> ile çözülür,
-/// test edilebilir) ve tam tarih/saat ipucu.
+/// A card of the welcome page's "recent" row. It carries the welcome page's own display
+/// values: address, relative time (resolved with <see cref="TimeProvider"/>, so testable)
+/// and the full date/time tooltip.
 /// </summary>
 public sealed record ConnectionCardItem(
     ConnectionEntry Connection,
@@ -36,29 +36,29 @@ public sealed record ConnectionCardItem(
     string WhenToolTip,
     bool CanConnect)
 {
-    /// <summary>Bağlantı kimliği.</summary>
+    /// <summary>Connection id.</summary>
     public System.Guid Id => Connection.Id;
 
-    /// <summary>Görünen ad.</summary>
+    /// <summary>Display name.</summary>
     public string Name => Connection.Name;
 
-    /// <summary>Bağlantının protokolü.</summary>
+    /// <summary>The connection's protocol.</summary>
     public ProtocolType Protocol => Connection.Protocol;
 }
 
 /// <summary>
-/// "Hoş Geldin" ana sekmesi — açılınca görünen <b>karşılama/pano</b>.
+/// The "Welcome" main tab: the <b>welcome page/dashboard</b> shown at start.
 ///
-/// Gezginin verisinden beslenir ve kendisi seçim, klasör ya da bağlantı tutmaz:
+/// It is fed from the explorer's data and holds no selection, folder or connection itself:
 /// <list type="bullet">
-/// <item><description><b>Son bağlantılar</b>; bir karta tıklamak odağı ağacın satırına taşır.</description></item>
-/// <item><description><b>Favoriler</b> "Bağlan" ile açılır — gezginin bağlantı açma yoluyla aynı.</description></item>
-/// <item><description><b>Protokoller</b> destek durumuyla: desteklenen ya da planlanan.</description></item>
+/// <item><description><b>Recent connections</b>; clicking a card moves the focus to its row in the tree.</description></item>
+/// <item><description><b>Favourites</b> open with "Connect", the same way the explorer opens a connection.</description></item>
+/// <item><description><b>Protocols</b> with their support status: supported or planned.</description></item>
 /// </list>
 /// </summary>
 public sealed partial class WelcomeTabViewModel : TabViewModelBase
 {
-    /// <summary>Karşılama sayfasında en fazla gösterilen favori sayısı.</summary>
+    /// <summary>Most favourites shown on the welcome page.</summary>
     private const int FavoritesShown = 6;
 
     private readonly ILocalizer _localizer;
@@ -84,8 +84,8 @@ public sealed partial class WelcomeTabViewModel : TabViewModelBase
         Glyph = Glyphs.Home;
         IconKey = "Icon.Home";
 
-        // Protokol şeridi değişmez; katalog değiştiğinde sadece son bağlantılar /
-        // favoriler kutularının içeriği yenilenir.
+        // The protocol strip never changes; when the catalog changes, only the contents of the
+        // recent and favourites boxes are refreshed.
         Protocols = new ReadOnlyCollection<ProtocolStatus>(
             ProtocolDefaults.All.Select(p => new ProtocolStatus(
                 p,
@@ -104,18 +104,18 @@ public sealed partial class WelcomeTabViewModel : TabViewModelBase
         PropertyChanged += OnSelfPropertyChanged;
     }
 
-    /// <summary>Kartların verisini ve eylemlerini sağlayan gezgin.</summary>
+    /// <summary>The explorer that provides the cards' data and actions.</summary>
     public ExplorerViewModel Explorer { get; }
 
     public IReadOnlyList<ProtocolStatus> Protocols { get; }
 
-    /// <summary>Desteklenen ve toplam protokol sayısını veren özet metin.</summary>
+    /// <summary>Summary giving the number of supported protocols and the total.</summary>
     public string AvailableProtocolsText =>
         _localizer.Format("Welcome.ProtocolsSummary",
             Protocols.Count(p => p.IsAvailable), Protocols.Count);
 
-    /// <summary>Son kullanılanlar — sırası gezginin
-    /// <see cref="ExplorerViewModel.RecentConnections"/> listesidir.</summary>
+    /// <summary>Recently used connections, in the order of the explorer's
+    /// <see cref="ExplorerViewModel.RecentConnections"/> list.</summary>
     public IReadOnlyList<ConnectionCardItem> RecentConnections
     {
         get
@@ -126,7 +126,7 @@ public sealed partial class WelcomeTabViewModel : TabViewModelBase
         }
     }
 
-    /// <summary>Son kullanılan bağlantı var mı.</summary>
+    /// <summary>Whether any connection was used recently.</summary>
     public bool HasRecentConnections => Explorer.RecentConnections.Count > 0;
 
     /// <summary>
@@ -143,17 +143,17 @@ public sealed partial class WelcomeTabViewModel : TabViewModelBase
         }
     }
 
-    /// <summary>Favori var mı.</summary>
+    /// <summary>Whether there is any favourite.</summary>
     public bool HasFavoriteConnections => Explorer.FavoriteConnections.Count > 0;
 
-    /// <summary>Toplam bağlantı sayısı.</summary>
+    /// <summary>Total number of connections.</summary>
     public int ConnectionCount => Explorer.ConnectionCount;
 
     public int FolderCount => Explorer.FolderCount;
 
     public int FavoriteCount => Explorer.FavoriteConnections.Count;
 
-    /// <summary>Katalogda hiç bağlantı yoksa <c>true</c>.</summary>
+    /// <summary><c>true</c> when the catalog holds no connection.</summary>
     public bool IsCatalogEmpty => Explorer.ConnectionCount == 0;
 
 
@@ -272,7 +272,7 @@ public sealed partial class WelcomeTabViewModel : TabViewModelBase
     /// </summary>
     private void OnSelfPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        // Sekme seçildiğinde göreli zamanlar tazelensin diye listeler yeniden bildirilir.
+        // The lists are notified again when the tab is selected, so the relative times are refreshed.
         if (e.PropertyName == nameof(IsSelected) && IsSelected)
         {
             OnPropertyChanged(nameof(RecentConnections));

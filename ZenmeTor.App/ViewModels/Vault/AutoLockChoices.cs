@@ -2,13 +2,13 @@ using ZenmeTor.App.Services;
 
 namespace ZenmeTor.App.ViewModels.Vault;
 
-/// <summary>Opciones del auto-bloqueo: el tiempo de inactividad con el que el cofre se cierra por su cuenta.</summary>
+/// <summary>Auto-lock choices: the idle time after which the vault locks by itself.</summary>
 public static class AutoLockChoices
 {
-    /// <summary>Las duraciones ofrecidas, en minutos; la última, <c>0</c>, es «nunca se bloquea».</summary>
+    /// <summary>The durations offered, in minutes; the last, <c>0</c>, means "never locks".</summary>
     private static readonly int[] Minutes = [5, 15, 30, 60, 120, 240, 480, 720, 0];
 
-    /// <summary>Construye las opciones con sus rótulos ya localizados.</summary>
+    /// <summary>Builds the choices with their labels already localized.</summary>
     public static IReadOnlyList<AutoLockOption> Build(ILocalizer localizer)
     {
         // Fails fast here instead of letting a null localizer surface later inside the label
@@ -17,7 +17,7 @@ public static class AutoLockChoices
         return [.. Minutes.Select(m => new AutoLockOption(m, Label(m, localizer)))];
     }
 
-    /// <summary>La opción cuyo valor coincide; si no la hay, la más cercana de las que bloquean o, en último caso, la primera.</summary>
+    /// <summary>The choice whose value matches; failing that, the nearest of those that lock or, as a last resort, the first.</summary>
     public static AutoLockOption Select(IReadOnlyList<AutoLockOption> options, int minutes)
     {
         // An exact match wins, including 0 ("never").
@@ -29,7 +29,7 @@ public static class AutoLockChoices
                                .MinBy(o => Math.Abs(o.Minutes - minutes)) ?? options[0];
     }
 
-    /// <summary>Rótulo de una duración: «Nunca», «1 hora» o «N minutos»/«N horas».</summary>
+    /// <summary>Label of a duration: "Never", "1 hour" or "N minutes"/"N hours".</summary>
     private static string Label(int minutes, ILocalizer localizer) => minutes switch
     {
         0 => localizer["Vault.AutoLock.Never"],
@@ -39,7 +39,7 @@ public static class AutoLockChoices
     };
 }
 
-/// <summary>Una duración del auto-bloqueo, en minutos, con su rótulo ya localizado.</summary>
+/// <summary>An auto-lock duration, in minutes, with its label already localized.</summary>
 public sealed record AutoLockOption(int Minutes, string Label)
 {
     /// <summary>

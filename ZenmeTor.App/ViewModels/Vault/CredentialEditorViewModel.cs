@@ -6,7 +6,7 @@ using ZenmeTor.Core.Security;
 
 namespace ZenmeTor.App.ViewModels.Vault;
 
-/// <summary>Uno de los tipos de secreto que ofrece el cofre, con su rótulo ya localizado.</summary>
+/// <summary>One of the secret kinds the vault offers, with its label already localized.</summary>
 public sealed record CredentialKindOption(CredentialKind Kind, string Label)
 {
     /// <summary>
@@ -15,26 +15,26 @@ public sealed record CredentialKindOption(CredentialKind Kind, string Label)
     public override string ToString() => Label;
 }
 
-/// <summary>Alta o edición de una credencial del cofre: la contraseña o la clave SSH de un host.</summary>
+/// <summary>Creating or editing a vault credential: a host's password or SSH key.</summary>
 /// <remarks>
-/// El secreto se captura, se envía al cofre y se borra: nunca se expone lo ya guardado. Si el cuadro del
-/// secreto se queda vacío, no se envía ninguno.
+/// The secret is captured, sent to the vault and wiped: what is already stored is never shown. If the
+/// secret box is left empty, none is sent.
 /// </remarks>
 public sealed partial class CredentialEditorViewModel : ObservableObject
 {
-    /// <summary>Tope de una clave privada. Las más holgadas –RSA de 8192 bits, PEM cifrado– caben con margen.</summary>
+    /// <summary>Size cap of a private key. The largest ones (8192-bit RSA, encrypted PEM) fit with room to spare.</summary>
     private const int MaxKeyFileSize = 64 * 1024;
 
     private readonly IVaultService _vault;
     private readonly ILocalizer _localizer;
 
-    /// <summary>La credencial que se edita; <c>null</c> si se da de alta.</summary>
+    /// <summary>The credential being edited; <c>null</c> when creating one.</summary>
     private readonly CredentialSummary? _existing;
 
-    /// <summary>Lo leído de la clave privada; solo vive mientras se edita y se guarda.</summary>
+    /// <summary>What was read of the private key; it lives only while editing and saving.</summary>
     private byte[]? _keyContent;
 
-    /// <summary>Edita una credencial, o crea una con <paramref name="existing"/> a <c>null</c>.</summary>
+    /// <summary>Edits a credential, or creates one when <paramref name="existing"/> is <c>null</c>.</summary>
     public CredentialEditorViewModel(CredentialSummary? existing, IVaultService vault, ILocalizer localizer)
     {
         // The constructor fills every displayed field from the summary. It never reads the stored
@@ -60,19 +60,19 @@ public sealed partial class CredentialEditorViewModel : ObservableObject
         ErrorMessage = string.Empty;
     }
 
-    /// <summary>Título de la ventana.</summary>
+    /// <summary>Window title.</summary>
     public string Title { get; }
 
-    /// <summary>Si se está dando de alta.</summary>
+    /// <summary>Whether a new credential is being created.</summary>
     public bool IsNew => _existing is null;
 
-    /// <summary>Lo que se escribe en el cuadro del secreto: el actual, o dejar en blanco para conservarlo.</summary>
+    /// <summary>What goes in the secret box: the current one, or blank to keep it.</summary>
     public string SecretHint => _localizer[IsNew ? "Credential.SecretHintNew" : "Credential.SecretHintEdit"];
 
-    /// <summary>Los tipos de secreto que ofrece el cofre.</summary>
+    /// <summary>The secret kinds the vault offers.</summary>
     public IReadOnlyList<CredentialKindOption> Kinds { get; }
 
-    /// <summary>El tipo elegido; de él cuelgan los campos que se muestran.</summary>
+    /// <summary>The chosen kind; the fields shown depend on it.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsPassword), nameof(IsSshKey))]
     public partial CredentialKindOption SelectedKind { get; set; }
@@ -81,31 +81,31 @@ public sealed partial class CredentialEditorViewModel : ObservableObject
 
     public bool IsSshKey => SelectedKind.Kind == CredentialKind.SshPrivateKey;
 
-    /// <summary>Nombre con el que se reconoce la credencial.</summary>
+    /// <summary>Name by which the credential is recognised.</summary>
     [ObservableProperty]
     public partial string Name { get; set; }
 
-    /// <summary>Usuario al que pertenece la credencial.</summary>
+    /// <summary>User the credential belongs to.</summary>
     [ObservableProperty]
     public partial string Username { get; set; }
 
-    /// <summary>Dominio del usuario; solo se guarda con las contraseñas.</summary>
+    /// <summary>The user's domain; saved with passwords only.</summary>
     [ObservableProperty]
     public partial string Domain { get; set; }
 
-    /// <summary>Lo que se sabe de la clave privada ya importada.</summary>
+    /// <summary>What is known of the private key already imported.</summary>
     [ObservableProperty]
     public partial string KeyFileText { get; private set; }
 
-    /// <summary>Si se quita la frase de paso de la clave, en vez de cambiarla.</summary>
+    /// <summary>Whether the key's passphrase is removed rather than changed.</summary>
     [ObservableProperty]
     public partial bool RemovePassphrase { get; set; }
 
-    /// <summary>Mensaje de error; vacío si no hay.</summary>
+    /// <summary>Error message; empty when there is none.</summary>
     [ObservableProperty]
     public partial string ErrorMessage { get; private set; }
 
-    /// <summary>Lee un archivo de clave privada para el secreto.</summary>
+    /// <summary>Reads a private key file for the secret.</summary>
     public void LoadKeyFile(string path)
     {
         // Only file-access failures are turned into a message. Any other exception propagates.
@@ -123,7 +123,7 @@ public sealed partial class CredentialEditorViewModel : ObservableObject
             // reading then fails, no key remains.
             ClearKey();
             _keyContent = File.ReadAllBytes(path);
-            // Comprobación de cordura: el archivo tiene que parecer una clave, no cualquier otra cosa.
+            // Sanity check: the file has to look like a key, not anything else.
             string head = Encoding.ASCII.GetString(_keyContent, 0, Math.Min(_keyContent.Length, 128));
             // Checks only the first 128 bytes, or fewer for a short file. A PEM or OpenSSH header
             // and a PuTTY header both pass.
@@ -145,7 +145,7 @@ public sealed partial class CredentialEditorViewModel : ObservableObject
         }
     }
 
-    /// <summary>Guarda la credencial, cifrándola en el cofre. El qué se guarda se lee del VM y de los cuadros.</summary>
+    /// <summary>Saves the credential, encrypted in the vault. What is saved is read from the view model and the boxes.</summary>
     public async Task<bool> SaveAsync(char[] password, char[] passphrase)
     {
         ArgumentNullException.ThrowIfNull(password);
@@ -197,7 +197,7 @@ public sealed partial class CredentialEditorViewModel : ObservableObject
         }
     }
 
-    /// <summary>Borra de memoria lo leído de la clave privada.</summary>
+    /// <summary>Wipes from memory what was read of the private key.</summary>
     public void ClearKey()
     {
         if (_keyContent is not null)

@@ -5,30 +5,30 @@ using ZenmeTor.Core.Security;
 
 namespace ZenmeTor.App.ViewModels.Vault;
 
-/// <summary>Acción sobre la contraseña maestra que encapsula la ventana.</summary>
+/// <summary>Action on the master password that the window carries out.</summary>
 public enum MasterPasswordMode
 {
-    /// <summary>Primera puesta en marcha: crear el cofre.</summary>
+    /// <summary>First start: create the vault.</summary>
     Create,
-    /// <summary>Desbloquear el cofre cerrado.</summary>
+    /// <summary>Unlock the locked vault.</summary>
     Unlock,
-    /// <summary>Ponerla en un cofre que no la tenía.</summary>
+    /// <summary>Set one on a vault that had none.</summary>
     Set,
-    /// <summary>Cambiarla.</summary>
+    /// <summary>Change it.</summary>
     Change,
-    /// <summary>Quitarla.</summary>
+    /// <summary>Remove it.</summary>
     Remove
 }
 
 /// <summary>
-/// Ventana de la contraseña maestra: crear, poner, desbloquear, cambiar y quitar.
+/// Master password window: create, set, unlock, change and remove.
 /// </summary>
 public sealed partial class MasterPasswordViewModel : ObservableObject
 {
     private readonly IVaultService _vault;
     private readonly ILocalizer _localizer;
 
-    /// <summary>Prepara la ventana para una acción.</summary>
+    /// <summary>Prepares the window for an action.</summary>
     public MasterPasswordViewModel(MasterPasswordMode mode, IVaultService vault, ILocalizer localizer)
     {
         Mode = mode;
@@ -41,50 +41,50 @@ public sealed partial class MasterPasswordViewModel : ObservableObject
         ErrorMessage = string.Empty;
     }
 
-    /// <summary>La acción en curso.</summary>
+    /// <summary>The current action.</summary>
     public MasterPasswordMode Mode { get; }
 
-    /// <summary>Título de la ventana.</summary>
+    /// <summary>Window title.</summary>
     public string Title { get; }
 
-    /// <summary>La razón por la que se pide la contraseña.</summary>
+    /// <summary>Why the password is asked for.</summary>
     public string Explanation { get; }
 
-    /// <summary>Si hay que pedir la contraseña actual.</summary>
+    /// <summary>Whether the current password must be asked for.</summary>
     public bool AskCurrent => Mode is MasterPasswordMode.Change or MasterPasswordMode.Remove;
 
-    /// <summary>Saltarse la contraseña solo es una opción al crear el cofre.</summary>
+    /// <summary>Skipping the password is an option only when creating the vault.</summary>
     public bool CanSkipPassword => Mode is MasterPasswordMode.Create;
 
-    /// <summary>Si se salta la contraseña al crear el cofre.</summary>
+    /// <summary>Whether the password is skipped when creating the vault.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(AskPassword), nameof(AskConfirmation))]
     public partial bool WithoutPassword { get; set; }
 
-    /// <summary>Si se pide a secas contraseña y repetición.</summary>
+    /// <summary>Whether a password (and its repeat) is asked for at all.</summary>
     public bool AskPassword => Mode is not MasterPasswordMode.Remove && !WithoutPassword;
 
-    /// <summary>Si también se pide que se repita, para no guardar un error tecleado a ciegas.</summary>
+    /// <summary>Whether it must also be repeated, so a blind typo is not saved.</summary>
     public bool AskConfirmation => AskPassword && Mode is MasterPasswordMode.Create or MasterPasswordMode.Set
                                                           or MasterPasswordMode.Change;
 
-    /// <summary>Rótulo del cuadro de contraseña.</summary>
+    /// <summary>Label of the password box.</summary>
     public string PasswordLabel => _localizer[Mode is MasterPasswordMode.Set or MasterPasswordMode.Change
         ? "Vault.NewPassword" : "Vault.MasterPassword"];
 
-    /// <summary>Texto con la política, con el mínimo interpolado.</summary>
+    /// <summary>The policy text, with the minimum filled in.</summary>
     public string PolicyText => _localizer.Format("Vault.Policy", MasterPasswordPolicy.MinimumLength);
 
-    /// <summary>Mensaje de error; vacío si no hay.</summary>
+    /// <summary>Error message; empty when there is none.</summary>
     [ObservableProperty]
     public partial string ErrorMessage { get; private set; }
 
-    /// <summary>Si hay una operación en curso.</summary>
+    /// <summary>Whether an operation is running.</summary>
     [ObservableProperty]
     public partial bool IsBusy { get; private set; }
 
-    /// <summary>Aplica la acción. <paramref name="current"/> es la contraseña actual en las acciones que la
-    /// piden; en las demás llega en blanco.</summary>
+    /// <summary>Applies the action. <paramref name="current"/> is the current password for the actions that
+    /// ask for it; for the others it arrives blank.</summary>
     public async Task<bool> SubmitAsync(char[] current, char[] password, char[]? confirmation)
     {
         ArgumentNullException.ThrowIfNull(password);
