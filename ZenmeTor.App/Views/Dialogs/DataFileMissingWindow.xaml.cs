@@ -9,7 +9,7 @@ namespace ZenmeTor.App.Views.Dialogs;
 /// <summary>
 /// Proposé au démarrage lorsque le dossier de données configuré est introuvable (lecteur amovible
 /// non branché, partage réseau hors ligne) ou ne contient pas le fichier <c>zenmetor.db</c> : il
-/// évite qu'zenmeTor se crée silencieusement une base vide comme s'il s'agissait d'une première
+/// évite que zenmeTor se crée silencieusement une base vide comme s'il s'agissait d'une première
 /// utilisation.
 /// </summary>
 public partial class DataFileMissingWindow : Window
